@@ -106,10 +106,11 @@ namespace Desktop
 
         private void btnStep_Click(object sender, EventArgs e)
         {
-            // An exception raised while refreshing is shown in a dialog, so it does not escape the
-            // click handler.
+            // Executes one instruction, then refreshes. An exception from the processor, such as
+            // an opcode it lacks, is shown in a dialog, so it does not escape the click handler.
             try
             {
+                _cpu.Step();
                 UpdateDisplay();
             }
             catch (Exception ex)
@@ -1124,8 +1125,10 @@ namespace Desktop
 
                         else if (fd_subOp == 0xCB)
                         {
-                            // Falls back to the actual opcode address
-                            cbSubOpcode = _memoryBus.Read((ushort)(currentAddr + 1));
+                            // As in DD CB: displacement at +2, operation at +3.
+                            sbyte d = (sbyte)_memoryBus.Read((ushort)(currentAddr + 2));
+                            string sign = d >= 0 ? "+" : "";
+                            cbSubOpcode = _memoryBus.Read((ushort)(currentAddr + 3));
 
                             // Break the sub-opcode down into its 3 bit-groups
                             x = cbSubOpcode >> 6;       // Top 2 bits (00=Shift, 01=BIT, 10=RES, 11=SET)
@@ -1136,24 +1139,24 @@ namespace Desktop
                             if (x == 1)
                             {
                                 // --- Test Bit ---
-                                asm = $"BIT {y}, {regs[z]}";
+                                asm = $"BIT {y}, (IY{sign}{d})";
                             }
                             else if (x == 2)
                             {
                                 // --- Reset Bit ---
-                                asm = $"RES {y}, {regs[z]}";
+                                asm = $"RES {y}, (IY{sign}{d})";
                             }
                             else if (x == 3)
                             {
                                 // --- Set Bit ---
-                                asm = $"SET {y}, {regs[z]}";
+                                asm = $"SET {y}, (IY{sign}{d})";
                             }
                             else
                             {
                                 asm = $"CB SHIFT/ROTATE (0x{cbSubOpcode:X2})";
                             }
 
-                            instructionLength = 2;
+                            instructionLength = 4;
                         }
                         else if (fd_subOp == 0x71) { // LD (IY + d), C
                             sbyte d = (sbyte)_memoryBus.Read((ushort)(currentAddr + 2));
