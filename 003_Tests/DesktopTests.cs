@@ -93,7 +93,8 @@ public class DesktopTests
 
         Assert.Equal(0xE7, pressed);
         Assert.Equal(0xCE, form._machine.MemoryBus.Read(0xC000));
-        Assert.True(new KeyProbe().TakesAsInput(Keys.Left));
+        using var probe = new KeyProbe();
+        Assert.True(probe.TakesAsInput(Keys.Left));
     }
 
     /// <summary>
@@ -167,16 +168,6 @@ public class DesktopTests
         Assert.Equal(0, form._machine.Cpu.TotalTStates);
     }
 
-    [Fact]
-    public void BreakpointStopsEmulation()
-    {
-        using var form = OpenWindow(WriteRom(0x00, 0x00, 0x00, 0x18, 0xFB));
-        form.Breakpoint = 0x0002;
-        form.RunOneFrame();
-        Assert.False(form.IsRunning);
-        Assert.Equal(0x0002, form._machine.Cpu.PC);
-    }
-
     /// <summary>
     /// Opens the debugger from the Tools menu, as a user does.
     /// </summary>
@@ -234,6 +225,7 @@ public class DesktopTests
         set.PerformClick();
         form.RunOneFrame();
         Assert.Equal((ushort)0x0002, form.Breakpoint);
+        Assert.Equal(0x0002, form._machine.Cpu.PC);
         Assert.False(form.IsRunning);
 
         text.Text = "0xC000";

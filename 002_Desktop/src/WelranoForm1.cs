@@ -82,10 +82,11 @@ namespace Desktop
         /// </summary>
         public void OpenRom(string romPath)
         {
+            var romData = File.ReadAllBytes(romPath);
             StopEmulator();
             CloseCartridge();
             _romPath = romPath;
-            _machine.LoadCartridge(File.ReadAllBytes(romPath));
+            _machine.LoadCartridge(romData);
             _machine.MemoryBus.LoadSaveData(Path.ChangeExtension(romPath, ".sav"));
             _audioDevice = new WavFileAudioDevice(Path.ChangeExtension(romPath, ".wav"));
             _machine.AudioProcessor.AudioDevice = _audioDevice;
