@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Desktop;
 using Xunit;
+using static Tests.TestRom;
 
 namespace Tests;
 
@@ -13,8 +14,6 @@ namespace Tests;
 /// </summary>
 public class DesktopTests
 {
-    private const byte JrSelf1 = 0x18, JrSelf2 = 0xFE;
-
     /// <summary>
     /// Reads the joypad into C000 every frame, and increments a battery RAM counter at 8000
     /// once at start, copying it to C001.

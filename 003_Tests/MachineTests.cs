@@ -1,6 +1,7 @@
 using System.IO;
 using Core;
 using Xunit;
+using static Tests.TestRom;
 
 namespace Tests;
 
@@ -10,8 +11,6 @@ namespace Tests;
 /// </summary>
 public class MachineTests
 {
-    private const byte JrSelf1 = 0x18, JrSelf2 = 0xFE;
-
     [Fact]
     public void CpuRunsTheCartridgeProgram()
     {

@@ -14,6 +14,11 @@ namespace Tests;
 /// </summary>
 internal static class TestRom
 {
+    /// <summary>
+    /// JR $: the loop a test program ends in, so the rest of the frame changes nothing.
+    /// </summary>
+    public const byte JrSelf1 = 0x18, JrSelf2 = 0xFE;
+
     public static byte[] Image(params byte[] code)
     {
         var rom = new byte[0x10000];

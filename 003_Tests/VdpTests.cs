@@ -121,7 +121,6 @@ public class VdpTests
         var vdp = Prepared();
         for (var i = 0; i < 9; i++) PlaceSprite(vdp, i, 9, i * 16, 2);
         vdp.VRAM[0x3F09] = 0xD0;
-        vdp.VRAM[0x3F0A] = 0;
         PlaceSprite(vdp, 10, 19, 0, 2);
         RenderLines(vdp, 30);
 
