@@ -156,8 +156,8 @@ public class Z80Tests
     [Fact]
     public void InterruptsFollowModeAndEnableFlags()
     {
-        // IM 1; EI; HALT; the handler at 38 is EI; RET
-        var code = TestRom.Image(0xED, 0x56, 0xFB, 0x76, 0x00);
+        // IM 1; EI; HALT; NOP; HALT; the handler at 38 is EI; RET
+        var code = TestRom.Image(0xED, 0x56, 0xFB, 0x76, 0x00, 0x76);
         code[0x38] = 0xFB;
         code[0x39] = 0xC9;
         var machine = new Core.SmsMachine();
@@ -171,8 +171,12 @@ public class Z80Tests
         Assert.False(cpu.IFF1);
         cpu.Step();
         cpu.Step();
-        cpu.Step();
         Assert.Equal(0x0004, cpu.PC);
+
+        // An interrupt taken while running leaves none pending, so the next HALT waits.
+        cpu.RequestInterrupt();
+        for (var i = 0; i < 5; i++) cpu.Step();
+        Assert.Equal(0x0005, cpu.PC);
 
         // LD A,80; LD I,A; IM 2; EI reads the vector at 80FF; DI refuses the request.
         var mode2 = TestRom.Image(0x3E, 0x80, 0xED, 0x47, 0xED, 0x5E, 0xFB, 0xF3);

@@ -45,6 +45,12 @@ namespace Core.Cpu
         public bool InterruptRequested { get; private set; }
 
         /// <summary>
+        /// Set while a HALT waits, so the interrupt that ends it returns to the instruction after
+        /// the HALT rather than to the HALT itself.
+        /// </summary>
+        private bool _halted;
+
+        /// <summary>
         /// When null, memory accesses add no wait states.
         /// </summary>
         public Func<ushort, long, int>? WaitStateCallback { get; set; }
@@ -83,13 +89,14 @@ namespace Core.Cpu
             R = 0x00;
             IFF1 = false;
             IFF2 = false;
+            _halted = false;
             InterruptMode = 0;
             TotalTStates = 0;
         }
 
         /// <summary>
-        /// Field order and widths must match LoadState exactly: 8 + 4 + 3 * 1 + 10 * 2 + 2 * 2 + 2
-        /// * 1 = 41 bytes.
+        /// Field order and widths must match LoadState exactly: 8 + 4 + 4 * 1 + 10 * 2 + 2 * 2 + 2
+        /// * 1 = 42 bytes.
         /// </summary>
         public void SaveState(BinaryWriter bw)
         {
@@ -98,6 +105,7 @@ namespace Core.Cpu
             bw.Write(IFF1);
             bw.Write(IFF2);
             bw.Write(InterruptRequested);
+            bw.Write(_halted);
 
             bw.Write(AF.Word);
             bw.Write(BC.Word);
@@ -127,6 +135,7 @@ namespace Core.Cpu
             IFF1 = br.ReadBoolean();
             IFF2 = br.ReadBoolean();
             InterruptRequested = br.ReadBoolean();
+            _halted = br.ReadBoolean();
 
             AF.Word = br.ReadUInt16();
             BC.Word = br.ReadUInt16();
@@ -165,6 +174,10 @@ namespace Core.Cpu
 
             IFF1 = false;
             IFF2 = false;
+            // Accepting the request uses it up, so a later HALT waits for the next one; a HALT
+            // that was waiting ends here, and the handler returns past it.
+            InterruptRequested = false;
+            if (_halted) { _halted = false; PC++; }
 
             // The return address is pushed before the vector is read, so the two stack writes take
             // wait states ahead of the vector reads.
@@ -802,9 +815,10 @@ namespace Core.Cpu
                 case 0x68: HL.Low = BC.High; return 4; case 0x69: HL.Low = BC.Low; return 4; case 0x6A: HL.Low = DE.High; return 4; case 0x6B: HL.Low = DE.Low; return 4; case 0x6C: HL.Low = HL.High; return 4; case 0x6D: return 4; case 0x6E: HL.Low = ReadMemory(HL.Word); return 7; case 0x6F: HL.Low = AF.High; return 4;
                 case 0x70: WriteMemory(HL.Word, BC.High); return 7; case 0x71: WriteMemory(HL.Word, BC.Low); return 7; case 0x72: WriteMemory(HL.Word, DE.High); return 7; case 0x73: WriteMemory(HL.Word, DE.Low); return 7; case 0x74: WriteMemory(HL.Word, HL.High); return 7; case 0x75: WriteMemory(HL.Word, HL.Low); return 7;
                 // HALT steps PC back onto itself, so each Step re-runs it for 4 T-states and
-                // another R increment until InterruptRequested is set; the halt then ends and the
-                // flag is cleared.
-                case 0x76: if (!InterruptRequested) { PC--; return 4; } InterruptRequested = false; return 4;
+                // another R increment until an accepted interrupt returns past it, or until
+                // InterruptRequested is set with IFF1 clear; the halt then ends and the flag is
+                // cleared.
+                case 0x76: _halted = !InterruptRequested; if (_halted) { PC--; return 4; } InterruptRequested = false; return 4;
                 case 0x77: WriteMemory(HL.Word, AF.High); return 7; 
                 case 0x78: AF.High = BC.High; return 4; case 0x79: AF.High = BC.Low; return 4; case 0x7A: AF.High = DE.High; return 4; case 0x7B: AF.High = DE.Low; return 4; case 0x7C: AF.High = HL.High; return 4; case 0x7D: AF.High = HL.Low; return 4; case 0x7E: AF.High = ReadMemory(HL.Word); return 7; case 0x7F: return 4;
 
