@@ -89,6 +89,14 @@ public class Z80Tests
         Assert.Equal(0x42, machine.MemoryBus.Read(0xC010));
         Assert.Equal(0x13, machine.Cpu.AF.High);
 
+        // IM 2; IM 0; LD BC,00DC; IN H,(C)
+        var input = TestRom.Machine(0xED, 0x5E, 0xED, 0x46, 0x01, 0xDC, 0x00, 0xED, 0x60);
+        input.IoBus.Joypad1Keyboard = 0xEF;
+        for (var i = 0; i < 4; i++) input.Cpu.Step();
+        Assert.Equal(0, input.Cpu.InterruptMode);
+        Assert.Equal(0xEF, input.Cpu.HL.High);
+        Assert.Equal(0xA8, input.Cpu.AF.Low);
+
         var unknown = TestRom.Run(0, 0xED, 0x00).Cpu;
         Assert.Throws<NotImplementedException>(() => unknown.Step());
     }
@@ -99,8 +107,10 @@ public class Z80Tests
         var code = TestRom.Image(
             0x21, 0x00, 0x01, 0x11, 0x00, 0xC0, 0x01, 0x03, 0x00, 0xED, 0xB0,   // LDIR 3 bytes to C000
             0x21, 0x00, 0x01, 0x01, 0x05, 0x00, 0x3E, 0xBB, 0xED, 0xB1,         // CPIR for BB
-            0x21, 0x03, 0x01, 0x06, 0x02, 0x0E, 0xBF, 0xED, 0xB3);              // OTIR 2 bytes to BF
-        new byte[] { 0xAA, 0xBB, 0xCC, 0x2A, 0x83 }.CopyTo(code, 0x100);
+            0x21, 0x03, 0x01, 0x06, 0x02, 0x0E, 0xBF, 0xED, 0xB3,               // OTIR 2 bytes to BF
+            0x21, 0x06, 0x01, 0x01, 0xBF, 0x02, 0xED, 0xBB,                     // OTDR 2 bytes to BF
+            0x21, 0x11, 0xC0, 0x01, 0xDC, 0x02, 0xED, 0xAA, 0xED, 0xBA);        // IND, INDR from DC
+        new byte[] { 0xAA, 0xBB, 0xCC, 0x2A, 0x83, 0x84, 0x15 }.CopyTo(code, 0x100);
         var machine = new Core.SmsMachine();
         machine.LoadCartridge(code);
         var cpu = machine.Cpu;
@@ -117,6 +127,17 @@ public class Z80Tests
 
         for (var i = 0; i < 5; i++) cpu.Step();
         Assert.Equal(0x2A, machine.VideoProcessor.Registers[3]);
+        Assert.Equal(0, cpu.BC.High);
+
+        for (var i = 0; i < 4; i++) cpu.Step();
+        Assert.Equal(0x15, machine.VideoProcessor.Registers[4]);
+        Assert.Equal(0x0104, cpu.HL.Word);
+
+        machine.IoBus.Joypad1Keyboard = 0xEE;
+        for (var i = 0; i < 4; i++) cpu.Step();
+        Assert.Equal(0xEE, machine.MemoryBus.Read(0xC010));
+        Assert.Equal(0xEE, machine.MemoryBus.Read(0xC011));
+        Assert.Equal(0xC00F, cpu.HL.Word);
         Assert.Equal(0, cpu.BC.High);
     }
 

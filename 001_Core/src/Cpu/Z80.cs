@@ -238,6 +238,22 @@ namespace Core.Cpu
             return _simpleIoBus.ReadPort(portAddress);
         }
 
+        /// <summary>
+        /// IN r,(C): reads port BC and, as the inline IN E,(C) and IN A,(C) cases do, sets S, Z
+        /// and parity from the value, keeps carry, and clears H and N.
+        /// </summary>
+        private byte ReadPortWithFlags()
+        {
+            byte val = ReadPort(BC.Word);
+            byte f = (byte)(AF.Low & FlagC);
+            if ((val & 0x80) != 0) f |= FlagS;
+            if (val == 0) f |= FlagZ;
+            f |= ParityTable[val];
+            f |= (byte)(val & (FlagY | FlagX));
+            AF.Low = f;
+            return val;
+        }
+
         public int Step()
         {
             // The opcode is fetched through ReadMemory, so the opcode byte pays wait states like
@@ -963,12 +979,18 @@ namespace Core.Cpu
                 case 0x4F: R = AF.High; return 9;
                 case 0x51: _simpleIoBus.WritePort(BC.Word, DE.High); return 12;
                 case 0x53: { ushort a = FetchWord(); WriteMemory(a, DE.Low); WriteMemory((ushort)(a + 1), DE.High); return 20; }
+                case 0x46: InterruptMode = 0; return 8;
                 case 0x56: InterruptMode = 1; return 8;
                 case 0x57: AF.High = I; byte f4 = (byte)(AF.Low & FlagC); if ((AF.High & 0x80) != 0) f4 |= FlagS; if (AF.High == 0) f4 |= FlagZ; if (IFF2) f4 |= FlagPV; f4 |= (byte)(AF.High & (FlagY | FlagX)); AF.Low = f4; return 9;
                 // Port input in this form sets S, Z and parity from the value read, keeps carry,
                 // and clears H and N.
                 case 0x58: { byte val = ReadPort(BC.Word); DE.Low = val; byte f = (byte)(AF.Low & FlagC); if ((val & 0x80) != 0) f |= FlagS; if (val == 0) f |= FlagZ; f |= ParityTable[val]; f |= (byte)(val & (FlagY | FlagX)); AF.Low = f; return 12; }
                 case 0x59: _simpleIoBus.WritePort(BC.Word, DE.Low); return 12;
+                case 0x40: BC.High = ReadPortWithFlags(); return 12;
+                case 0x48: BC.Low = ReadPortWithFlags(); return 12;
+                case 0x50: DE.High = ReadPortWithFlags(); return 12;
+                case 0x60: HL.High = ReadPortWithFlags(); return 12;
+                case 0x68: HL.Low = ReadPortWithFlags(); return 12;
                 case 0x5B: { ushort a = FetchWord(); DE.Low = ReadMemory(a); DE.High = ReadMemory((ushort)(a + 1)); return 20; }
                 case 0x5E: InterruptMode = 2; return 8;
                 // LD A,R reports flags the same way as LD A,I.
@@ -1147,6 +1169,25 @@ namespace Core.Cpu
                         byte val = ReadMemory(HL.Word); BC.High--; _simpleIoBus.WritePort(BC.Word, val); HL.Word--; AF.Low |= 0b00000010;
                         if (BC.High == 0) AF.Low |= 0b01000000; else AF.Low &= 0b10111111;
                         return 16;
+                    }
+                // IND, INDR and OTDR are INI, INIR and OTIR with HL counting down.
+                case 0xAA: // IND
+                    {
+                        byte val = _simpleIoBus.ReadPort(BC.Word); WriteMemory(HL.Word, val); BC.High--; HL.Word--; AF.Low |= 0b00000010;
+                        if (BC.High == 0) AF.Low |= 0b01000000; else AF.Low &= 0b10111111;
+                        return 16;
+                    }
+                case 0xBA: // INDR
+                    {
+                        byte val = _simpleIoBus.ReadPort(BC.Word); WriteMemory(HL.Word, val); BC.High--; HL.Word--; AF.Low |= 0b00000010;
+                        if (BC.High != 0) { AF.Low &= 0b10111111; PC -= 2; return 21; }
+                        AF.Low |= 0b01000000; return 16;
+                    }
+                case 0xBB: // OTDR
+                    {
+                        byte val = ReadMemory(HL.Word); BC.High--; _simpleIoBus.WritePort(BC.Word, val); HL.Word--; AF.Low |= 0b00000010;
+                        if (BC.High != 0) { AF.Low &= 0b10111111; PC -= 2; return 21; }
+                        AF.Low |= 0b01000000; return 16;
                     }
                 case 0xB9: // CPDR
                     {
