@@ -261,8 +261,8 @@ namespace Core.Cpu
             // is added below.
             byte opcode = ReadMemory(PC++);
             // R advances once per opcode fetch, and only its low 7 bits count: 0x7F becomes 0x00,
-            // and a bit 7 written by LD R,A is cleared on the next step.
-            R = (byte)((R + 1) & 0x7F);
+            // and a bit 7 written by LD R,A is kept.
+            R = (byte)((R & 0x80) | ((R + 1) & 0x7F));
             
             int tStates = ExecuteOpcode(opcode);
             
