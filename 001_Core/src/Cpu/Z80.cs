@@ -239,8 +239,8 @@ namespace Core.Cpu
         }
 
         /// <summary>
-        /// IN r,(C): reads port BC and, as the inline IN E,(C) and IN A,(C) cases do, sets S, Z
-        /// and parity from the value, keeps carry, and clears H and N.
+        /// IN r,(C) for every register: reads port BC, sets S, Z and parity from the value, keeps
+        /// carry, and clears H and N.
         /// </summary>
         private byte ReadPortWithFlags()
         {
@@ -984,7 +984,7 @@ namespace Core.Cpu
                 case 0x57: AF.High = I; byte f4 = (byte)(AF.Low & FlagC); if ((AF.High & 0x80) != 0) f4 |= FlagS; if (AF.High == 0) f4 |= FlagZ; if (IFF2) f4 |= FlagPV; f4 |= (byte)(AF.High & (FlagY | FlagX)); AF.Low = f4; return 9;
                 // Port input in this form sets S, Z and parity from the value read, keeps carry,
                 // and clears H and N.
-                case 0x58: { byte val = ReadPort(BC.Word); DE.Low = val; byte f = (byte)(AF.Low & FlagC); if ((val & 0x80) != 0) f |= FlagS; if (val == 0) f |= FlagZ; f |= ParityTable[val]; f |= (byte)(val & (FlagY | FlagX)); AF.Low = f; return 12; }
+                case 0x58: DE.Low = ReadPortWithFlags(); return 12;
                 case 0x59: _simpleIoBus.WritePort(BC.Word, DE.Low); return 12;
                 case 0x40: BC.High = ReadPortWithFlags(); return 12;
                 case 0x48: BC.Low = ReadPortWithFlags(); return 12;
@@ -1047,7 +1047,7 @@ namespace Core.Cpu
                 case 0x62: SbcHl(HL.Word); return 15;
                 case 0x72: SbcHl(SP); return 15;
                 case 0x73: { ushort a = FetchWord(); WriteMemory(a, (byte)SP); WriteMemory((ushort)(a + 1), (byte)(SP >> 8)); return 20; }
-                case 0x78: { byte val = ReadPort(BC.Word); AF.High = val; byte f = (byte)(AF.Low & FlagC); if ((val & 0x80) != 0) f |= FlagS; if (val == 0) f |= FlagZ; f |= ParityTable[val]; f |= (byte)(val & (FlagY | FlagX)); AF.Low = f; return 12; }
+                case 0x78: AF.High = ReadPortWithFlags(); return 12;
                 case 0x79: _simpleIoBus.WritePort(BC.Word, AF.High); return 12;
                 case 0x4A: Adc16(BC.Word); return 15;
                 case 0x5A: Adc16(DE.Word); return 15;
