@@ -40,23 +40,23 @@ namespace Desktop
         private RichTextBox txtMemoryView;
         private ListBox lstStack;
         public ListBox lstDisassembly;
-        private Label label1;
+        private Label lblBreakpoint;
         private TextBox txtBreakpoint;
-        private Label label2;
+        private Label lblAddress;
         private Label lblIX;
         private Label lblIY;
         private Label lblIff1;
         private Label lblIff2;
-        private Label lblIE;
-        private Button btnReset;
+        private Label lblIM;
+        private Button btnSetBreakpoint;
         private Label lblFrames;
         private Label lblFPS;
         private Label lblFrameTime;
-        private RichTextBox richTextBox1;
-        private Button button1;
+        private RichTextBox txtMemoryMap;
+        private Button btnStep;
         private Button CpuRun;
         public System.Windows.Forms.Timer uiUpdateTimer;
-        private GroupBox groupBox1;
+        private GroupBox grpAudio;
         private Label lblTone1;
         private Label lblTone2;
         private Label lblNoise;
@@ -169,7 +169,7 @@ namespace Desktop
             lblIY.Text = $"IY: {_cpu.IY.Word:X4}";
             lblIff1.Text = $"IFF1: {_cpu.IFF1}";
             lblIff2.Text = $"IFF2: {_cpu.IFF2}";
-            lblIE.Text = $"IM: {_cpu.InterruptMode}";
+            lblIM.Text = $"IM: {_cpu.InterruptMode}";
             // The flag text comes from the CPU, so its letters and order follow that method.
             lblFlags.Text = $"Flags: " + _cpu.GetFlagsString();
             lblTStates.Text = $"T-States: {_cpu.TotalTStates}";
@@ -1228,28 +1228,28 @@ namespace Desktop
             txtMemoryView = new RichTextBox();
             lstDisassembly = new ListBox();
             lstStack = new ListBox();
-            label1 = new Label();
+            lblBreakpoint = new Label();
             txtBreakpoint = new TextBox();
-            label2 = new Label();
+            lblAddress = new Label();
             lblIX = new Label();
             lblIY = new Label();
             lblIff1 = new Label();
             lblIff2 = new Label();
-            lblIE = new Label();
-            btnReset = new Button();
+            lblIM = new Label();
+            btnSetBreakpoint = new Button();
             uiUpdateTimer = new System.Windows.Forms.Timer(components);
             lblFrames = new Label();
             lblFPS = new Label();
             lblFrameTime = new Label();
-            richTextBox1 = new RichTextBox();
-            button1 = new Button();
+            txtMemoryMap = new RichTextBox();
+            btnStep = new Button();
             CpuRun = new Button();
-            groupBox1 = new GroupBox();
+            grpAudio = new GroupBox();
             lblTone0 = new Label();
             lblNoise = new Label();
             lblTone2 = new Label();
             lblTone1 = new Label();
-            groupBox1.SuspendLayout();
+            grpAudio.SuspendLayout();
             SuspendLayout();
             // 
             // lblAF
@@ -1383,15 +1383,15 @@ namespace Desktop
             lstStack.Size = new System.Drawing.Size(162, 329);
             lstStack.TabIndex = 17;
             // 
-            // label1
+            // lblBreakpoint
             // 
-            label1.AutoSize = true;
-            label1.Location = new System.Drawing.Point(710, 372);
-            label1.Margin = new Padding(4, 0, 4, 0);
-            label1.Name = "label1";
-            label1.Size = new System.Drawing.Size(97, 25);
-            label1.TabIndex = 19;
-            label1.Text = "Breakpoint";
+            lblBreakpoint.AutoSize = true;
+            lblBreakpoint.Location = new System.Drawing.Point(710, 372);
+            lblBreakpoint.Margin = new Padding(4, 0, 4, 0);
+            lblBreakpoint.Name = "lblBreakpoint";
+            lblBreakpoint.Size = new System.Drawing.Size(97, 25);
+            lblBreakpoint.TabIndex = 19;
+            lblBreakpoint.Text = "Breakpoint";
             // 
             // txtBreakpoint
             // 
@@ -1401,15 +1401,15 @@ namespace Desktop
             txtBreakpoint.Size = new System.Drawing.Size(155, 31);
             txtBreakpoint.TabIndex = 20;
             // 
-            // label2
+            // lblAddress
             // 
-            label2.AutoSize = true;
-            label2.Location = new System.Drawing.Point(291, 26);
-            label2.Margin = new Padding(4, 0, 4, 0);
-            label2.Name = "label2";
-            label2.Size = new System.Drawing.Size(77, 25);
-            label2.TabIndex = 21;
-            label2.Text = "Address";
+            lblAddress.AutoSize = true;
+            lblAddress.Location = new System.Drawing.Point(291, 26);
+            lblAddress.Margin = new Padding(4, 0, 4, 0);
+            lblAddress.Name = "lblAddress";
+            lblAddress.Size = new System.Drawing.Size(77, 25);
+            lblAddress.TabIndex = 21;
+            lblAddress.Text = "Address";
             // 
             // lblIX
             // 
@@ -1451,26 +1451,26 @@ namespace Desktop
             lblIff2.TabIndex = 25;
             lblIff2.Text = "IFF2";
             // 
-            // lblIE
+            // lblIM
             // 
-            lblIE.AutoSize = true;
-            lblIE.Location = new System.Drawing.Point(11, 486);
-            lblIE.Margin = new Padding(4, 0, 4, 0);
-            lblIE.Name = "lblIE";
-            lblIE.Size = new System.Drawing.Size(33, 25);
-            lblIE.TabIndex = 26;
-            lblIE.Text = "IM";
+            lblIM.AutoSize = true;
+            lblIM.Location = new System.Drawing.Point(11, 486);
+            lblIM.Margin = new Padding(4, 0, 4, 0);
+            lblIM.Name = "lblIM";
+            lblIM.Size = new System.Drawing.Size(33, 25);
+            lblIM.TabIndex = 26;
+            lblIM.Text = "IM";
             // 
-            // btnReset
+            // btnSetBreakpoint
             // 
-            btnReset.Location = new System.Drawing.Point(814, 409);
-            btnReset.Margin = new Padding(2);
-            btnReset.Name = "btnReset";
-            btnReset.Size = new System.Drawing.Size(165, 34);
-            btnReset.TabIndex = 27;
-            btnReset.Text = "Set Breakpoint";
-            btnReset.UseVisualStyleBackColor = true;
-            btnReset.Click += btnSetBreakpoint_Click;
+            btnSetBreakpoint.Location = new System.Drawing.Point(814, 409);
+            btnSetBreakpoint.Margin = new Padding(2);
+            btnSetBreakpoint.Name = "btnSetBreakpoint";
+            btnSetBreakpoint.Size = new System.Drawing.Size(165, 34);
+            btnSetBreakpoint.TabIndex = 27;
+            btnSetBreakpoint.Text = "Set Breakpoint";
+            btnSetBreakpoint.UseVisualStyleBackColor = true;
+            btnSetBreakpoint.Click += btnSetBreakpoint_Click;
             // 
             // uiUpdateTimer
             // 
@@ -1508,27 +1508,27 @@ namespace Desktop
             lblFrameTime.TabIndex = 30;
             lblFrameTime.Text = "Frame Time";
             // 
-            // richTextBox1
+            // txtMemoryMap
             // 
-            richTextBox1.Enabled = false;
-            richTextBox1.Location = new System.Drawing.Point(682, 474);
-            richTextBox1.Margin = new Padding(4);
-            richTextBox1.Name = "richTextBox1";
-            richTextBox1.ReadOnly = true;
-            richTextBox1.Size = new System.Drawing.Size(379, 159);
-            richTextBox1.TabIndex = 32;
-            richTextBox1.Text = "Sega Master System Memory Map:\n0x0000 - 0x3FFF: ROM Slot 0 (16KB)\n0x4000 - 0x7FFF: ROM Slot 1 (16KB)\n0x8000 - 0xBFFF: ROM Slot 2 (16KB)\n0xC000 - 0xDFFF: System RAM (8KB)\n0xE000 - 0xFFFF: RAM Mirror";
+            txtMemoryMap.Enabled = false;
+            txtMemoryMap.Location = new System.Drawing.Point(682, 474);
+            txtMemoryMap.Margin = new Padding(4);
+            txtMemoryMap.Name = "txtMemoryMap";
+            txtMemoryMap.ReadOnly = true;
+            txtMemoryMap.Size = new System.Drawing.Size(379, 159);
+            txtMemoryMap.TabIndex = 32;
+            txtMemoryMap.Text = "Sega Master System Memory Map:\n0x0000 - 0x3FFF: ROM Slot 0 (16KB)\n0x4000 - 0x7FFF: ROM Slot 1 (16KB)\n0x8000 - 0xBFFF: ROM Slot 2 (16KB)\n0xC000 - 0xDFFF: System RAM (8KB)\n0xE000 - 0xFFFF: RAM Mirror";
             // 
-            // button1
+            // btnStep
             // 
-            button1.Location = new System.Drawing.Point(1075, 756);
-            button1.Margin = new Padding(4);
-            button1.Name = "button1";
-            button1.Size = new System.Drawing.Size(118, 36);
-            button1.TabIndex = 33;
-            button1.Text = "CPU Step";
-            button1.UseVisualStyleBackColor = true;
-            button1.Click += btnStep_Click;
+            btnStep.Location = new System.Drawing.Point(1075, 756);
+            btnStep.Margin = new Padding(4);
+            btnStep.Name = "btnStep";
+            btnStep.Size = new System.Drawing.Size(118, 36);
+            btnStep.TabIndex = 33;
+            btnStep.Text = "CPU Step";
+            btnStep.UseVisualStyleBackColor = true;
+            btnStep.Click += btnStep_Click;
             // 
             // CpuRun
             // 
@@ -1541,18 +1541,18 @@ namespace Desktop
             CpuRun.UseVisualStyleBackColor = true;
             CpuRun.Click += CpuRun_Click;
             // 
-            // groupBox1
+            // grpAudio
             // 
-            groupBox1.Controls.Add(lblTone1);
-            groupBox1.Controls.Add(lblTone2);
-            groupBox1.Controls.Add(lblNoise);
-            groupBox1.Controls.Add(lblTone0);
-            groupBox1.Location = new System.Drawing.Point(266, 658);
-            groupBox1.Name = "groupBox1";
-            groupBox1.Size = new System.Drawing.Size(397, 222);
-            groupBox1.TabIndex = 35;
-            groupBox1.TabStop = false;
-            groupBox1.Text = "Audio (SN76489)";
+            grpAudio.Controls.Add(lblTone1);
+            grpAudio.Controls.Add(lblTone2);
+            grpAudio.Controls.Add(lblNoise);
+            grpAudio.Controls.Add(lblTone0);
+            grpAudio.Location = new System.Drawing.Point(266, 658);
+            grpAudio.Name = "grpAudio";
+            grpAudio.Size = new System.Drawing.Size(397, 222);
+            grpAudio.TabIndex = 35;
+            grpAudio.TabStop = false;
+            grpAudio.Text = "Audio (SN76489)";
             // 
             // lblTone0
             // 
@@ -1595,22 +1595,22 @@ namespace Desktop
             AutoScaleDimensions = new System.Drawing.SizeF(10F, 25F);
             AutoScaleMode = AutoScaleMode.Font;
             ClientSize = new System.Drawing.Size(1206, 892);
-            Controls.Add(groupBox1);
+            Controls.Add(grpAudio);
             Controls.Add(CpuRun);
-            Controls.Add(button1);
-            Controls.Add(richTextBox1);
+            Controls.Add(btnStep);
+            Controls.Add(txtMemoryMap);
             Controls.Add(lblFrameTime);
             Controls.Add(lblFPS);
             Controls.Add(lblFrames);
-            Controls.Add(btnReset);
-            Controls.Add(lblIE);
+            Controls.Add(btnSetBreakpoint);
+            Controls.Add(lblIM);
             Controls.Add(lblIff2);
             Controls.Add(lblIff1);
             Controls.Add(lblIY);
             Controls.Add(lblIX);
-            Controls.Add(label2);
+            Controls.Add(lblAddress);
             Controls.Add(txtBreakpoint);
-            Controls.Add(label1);
+            Controls.Add(lblBreakpoint);
             Controls.Add(lstStack);
             Controls.Add(lstDisassembly);
             Controls.Add(txtMemoryView);
@@ -1627,8 +1627,8 @@ namespace Desktop
             Margin = new Padding(2);
             Name = "DebuggerForm";
             Text = "Debugger";
-            groupBox1.ResumeLayout(false);
-            groupBox1.PerformLayout();
+            grpAudio.ResumeLayout(false);
+            grpAudio.PerformLayout();
             ResumeLayout(false);
             PerformLayout();
         }

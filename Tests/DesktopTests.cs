@@ -218,7 +218,7 @@ public class DesktopTests
         using var form = OpenWindow(WriteRom(0x00, 0x00, 0x00, 0x18, 0xFB));
         using var debugger = OpenDebugger(form);
         var text = Find<TextBox>(debugger, "txtBreakpoint");
-        var set = Find<Button>(debugger, "btnReset");
+        var set = Find<Button>(debugger, "btnSetBreakpoint");
 
         text.Text = "0002";
         set.PerformClick();
@@ -240,7 +240,7 @@ public class DesktopTests
         form.StopEmulator();
         using var debugger = OpenDebugger(form);
 
-        Find<Button>(debugger, "button1").PerformClick();
+        Find<Button>(debugger, "btnStep").PerformClick();
 
         Assert.Equal(0x0004, form._machine.Cpu.PC);
         Assert.Equal("0004: BIT 0, (IY+5)", debugger.lstDisassembly.Items[0]);
