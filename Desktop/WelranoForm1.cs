@@ -36,7 +36,7 @@ namespace Desktop
         private long _framesSinceStart;
 
         private System.ComponentModel.IContainer components;
-        private MenuStrip menuStrip1;
+        private MenuStrip mainMenu;
         private ToolStripMenuItem fileMenu;
         private ToolStripMenuItem openRomMenuItem;
         private ToolStripMenuItem saveStateMenuItem;
@@ -258,7 +258,7 @@ namespace Desktop
         private void InitializeComponent()
         {
             components = new System.ComponentModel.Container();
-            menuStrip1 = new MenuStrip();
+            mainMenu = new MenuStrip();
             fileMenu = new ToolStripMenuItem();
             openRomMenuItem = new ToolStripMenuItem();
             saveStateMenuItem = new ToolStripMenuItem();
@@ -269,17 +269,17 @@ namespace Desktop
             debuggerMenuItem = new ToolStripMenuItem();
             picScreen = new PictureBox();
             emulationTimer = new System.Windows.Forms.Timer(components);
-            menuStrip1.SuspendLayout();
+            mainMenu.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)picScreen).BeginInit();
             SuspendLayout();
             // 
-            // menuStrip1
+            // mainMenu
             // 
-            menuStrip1.Items.AddRange(new ToolStripItem[] { fileMenu, emulationMenu, toolsMenu });
-            menuStrip1.Location = new Point(0, 0);
-            menuStrip1.Name = "menuStrip1";
-            menuStrip1.Size = new Size(512, 24);
-            menuStrip1.TabIndex = 0;
+            mainMenu.Items.AddRange(new ToolStripItem[] { fileMenu, emulationMenu, toolsMenu });
+            mainMenu.Location = new Point(0, 0);
+            mainMenu.Name = "mainMenu";
+            mainMenu.Size = new Size(512, 24);
+            mainMenu.TabIndex = 0;
             // 
             // fileMenu
             // 
@@ -347,16 +347,16 @@ namespace Desktop
             // 
             ClientSize = new Size(512, 408);
             Controls.Add(picScreen);
-            Controls.Add(menuStrip1);
+            Controls.Add(mainMenu);
             KeyPreview = true;
-            MainMenuStrip = menuStrip1;
+            MainMenuStrip = mainMenu;
             Name = "WelranoForm1";
             Text = "Master System";
             KeyDown += WelranoForm1_KeyDown;
             KeyUp += WelranoForm1_KeyUp;
             FormClosed += WelranoForm1_FormClosed;
-            menuStrip1.ResumeLayout(false);
-            menuStrip1.PerformLayout();
+            mainMenu.ResumeLayout(false);
+            mainMenu.PerformLayout();
             ((System.ComponentModel.ISupportInitialize)picScreen).EndInit();
             ResumeLayout(false);
             PerformLayout();

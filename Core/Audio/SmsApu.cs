@@ -136,10 +136,10 @@ namespace Core.Audio
             // Mix tone channels
             for (int c = 0; c < 3; c++)
             {
-                int freq = Registers[c * 2];
+                int period = Registers[c * 2];
                 // Periods 0-5 toggle too fast to be heard, so they are mixed as a constant
                 // half-level instead of a square wave.
-                if (freq >= 0 && freq <= 5)
+                if (period >= 0 && period <= 5)
                 {
                     mix += 0.5f * VolumeTable[Registers[c * 2 + 1]];
                 }

@@ -61,12 +61,12 @@ namespace Core.Cpu
         public byte I, R;
 
         private readonly IMemory _memory;
-        private readonly IIoBus _simpleIoBus;
+        private readonly IIoBus _ioBus;
 
         public Z80(IMemory memory, IIoBus ioBus)
         {
             _memory = memory;
-            _simpleIoBus = ioBus;
+            _ioBus = ioBus;
             Reset();
         }
 
@@ -235,7 +235,7 @@ namespace Core.Cpu
 
         private byte ReadPort(ushort portAddress)
         {
-            return _simpleIoBus.ReadPort(portAddress);
+            return _ioBus.ReadPort(portAddress);
         }
 
         /// <summary>
@@ -867,7 +867,7 @@ namespace Core.Cpu
                 case 0xDA: { ushort a = FetchWord(); if ((AF.Low & 0b00000001) != 0) PC = a; return 10; }
                 // The port address puts A in the high byte and the immediate byte in the low byte:
                 // A = 0x12 and n = 0xFE give port 0x12FE.
-                case 0xDB: { byte n = FetchByte(); ushort p = (ushort)((AF.High << 8) | n); AF.High = _simpleIoBus.ReadPort(p); return 11; }
+                case 0xDB: { byte n = FetchByte(); ushort p = (ushort)((AF.High << 8) | n); AF.High = _ioBus.ReadPort(p); return 11; }
                 case 0xE2: { ushort a = FetchWord(); if ((AF.Low & 0b00000100) == 0) PC = a; return 10; }
                 case 0xEA: { ushort a = FetchWord(); if ((AF.Low & 0b00000100) != 0) PC = a; return 10; }
                 case 0xF2: { ushort a = FetchWord(); if ((AF.Low & 0b10000000) == 0) PC = a; return 10; }
@@ -906,7 +906,7 @@ namespace Core.Cpu
                 case 0xD1: DE.Word = Pop(); return 10;
                 // OUT (n),A builds the port the same way as IN, with A also written as the data
                 // byte.
-                case 0xD3: { byte n = FetchByte(); ushort p = (ushort)((AF.High << 8) | n); _simpleIoBus.WritePort(p, AF.High); return 11; }
+                case 0xD3: { byte n = FetchByte(); ushort p = (ushort)((AF.High << 8) | n); _ioBus.WritePort(p, AF.High); return 11; }
                 case 0xD5: Push(DE.Word); return 11;
                 case 0xD6: SubA(FetchByte(), isCompare: false); return 7;
                 case 0xD8: if ((AF.Low & 0b00000001) != 0) { PC = Pop(); return 11; } return 5;
@@ -949,10 +949,10 @@ namespace Core.Cpu
             byte ed = FetchByte();
             switch (ed)
             {
-                case 0x41: _simpleIoBus.WritePort(BC.Word, BC.High); return 12;
-                case 0x49: _simpleIoBus.WritePort(BC.Word, BC.Low); return 12;
-                case 0x61: _simpleIoBus.WritePort(BC.Word, HL.High); return 12;
-                case 0x69: _simpleIoBus.WritePort(BC.Word, HL.Low); return 12;
+                case 0x41: _ioBus.WritePort(BC.Word, BC.High); return 12;
+                case 0x49: _ioBus.WritePort(BC.Word, BC.Low); return 12;
+                case 0x61: _ioBus.WritePort(BC.Word, HL.High); return 12;
+                case 0x69: _ioBus.WritePort(BC.Word, HL.Low); return 12;
 
                 case 0x43: { ushort a = FetchWord(); WriteMemory(a, BC.Low); WriteMemory((ushort)(a + 1), BC.High); return 20; }
                 // NEG is 0 - A: P/V is set only for 0x80, and C is set for any non-zero A. H is
@@ -977,7 +977,7 @@ namespace Core.Cpu
  
                 case 0x4D: PC = Pop(); return 14; // RETI
                 case 0x4F: R = AF.High; return 9;
-                case 0x51: _simpleIoBus.WritePort(BC.Word, DE.High); return 12;
+                case 0x51: _ioBus.WritePort(BC.Word, DE.High); return 12;
                 case 0x53: { ushort a = FetchWord(); WriteMemory(a, DE.Low); WriteMemory((ushort)(a + 1), DE.High); return 20; }
                 case 0x46: InterruptMode = 0; return 8;
                 case 0x56: InterruptMode = 1; return 8;
@@ -985,7 +985,7 @@ namespace Core.Cpu
                 // Port input in this form sets S, Z and parity from the value read, keeps carry,
                 // and clears H and N.
                 case 0x58: DE.Low = ReadPortWithFlags(); return 12;
-                case 0x59: _simpleIoBus.WritePort(BC.Word, DE.Low); return 12;
+                case 0x59: _ioBus.WritePort(BC.Word, DE.Low); return 12;
                 case 0x40: BC.High = ReadPortWithFlags(); return 12;
                 case 0x48: BC.Low = ReadPortWithFlags(); return 12;
                 case 0x50: DE.High = ReadPortWithFlags(); return 12;
@@ -1048,7 +1048,7 @@ namespace Core.Cpu
                 case 0x72: SbcHl(SP); return 15;
                 case 0x73: { ushort a = FetchWord(); WriteMemory(a, (byte)SP); WriteMemory((ushort)(a + 1), (byte)(SP >> 8)); return 20; }
                 case 0x78: AF.High = ReadPortWithFlags(); return 12;
-                case 0x79: _simpleIoBus.WritePort(BC.Word, AF.High); return 12;
+                case 0x79: _ioBus.WritePort(BC.Word, AF.High); return 12;
                 case 0x4A: Adc16(BC.Word); return 15;
                 case 0x5A: Adc16(DE.Word); return 15;
                 case 0x6A: Adc16(HL.Word); return 15;
@@ -1075,7 +1075,7 @@ namespace Core.Cpu
                     }
                 case 0xA2: // INI
                     {
-                        byte val = _simpleIoBus.ReadPort(BC.Word);
+                        byte val = _ioBus.ReadPort(BC.Word);
                         WriteMemory(HL.Word, val);
                         BC.High--; HL.Word += 1; AF.Low |= 0b00000010;
                         if (BC.High == 0) AF.Low |= 0b01000000; else AF.Low &= 0b10111111;
@@ -1083,7 +1083,7 @@ namespace Core.Cpu
                     }
                 case 0xB2: // INIR
                     {
-                        byte val = _simpleIoBus.ReadPort(BC.Word);
+                        byte val = _ioBus.ReadPort(BC.Word);
                         WriteMemory(HL.Word, val);
                         BC.High--; HL.Word += 1; AF.Low |= 0b00000010;
                         // Stepping PC back by 2 re-runs the two-byte ED instruction on the next
@@ -1098,7 +1098,7 @@ namespace Core.Cpu
                         BC.High--;
                         // B is decremented before the port is built, so the high byte of the port
                         // address is the new B.
-                        _simpleIoBus.WritePort(BC.Word, val);
+                        _ioBus.WritePort(BC.Word, val);
                         HL.Word += 1; AF.Low |= 0b00000010;
                         if (BC.High == 0) AF.Low |= 0b01000000; else AF.Low &= 0b10111111;
                         return 16;
@@ -1107,7 +1107,7 @@ namespace Core.Cpu
                     {
                         byte val = ReadMemory(HL.Word);
                         BC.High--;
-                        _simpleIoBus.WritePort(BC.Word, val);
+                        _ioBus.WritePort(BC.Word, val);
                         HL.Word += 1; AF.Low |= 0b00000010;
                         if (BC.High != 0) { AF.Low &= 0b10111111; PC -= 2; return 21; }
                         AF.Low |= 0b01000000; return 16;
@@ -1166,26 +1166,26 @@ namespace Core.Cpu
                     }
                 case 0xAB: // OUTD
                     {
-                        byte val = ReadMemory(HL.Word); BC.High--; _simpleIoBus.WritePort(BC.Word, val); HL.Word--; AF.Low |= 0b00000010;
+                        byte val = ReadMemory(HL.Word); BC.High--; _ioBus.WritePort(BC.Word, val); HL.Word--; AF.Low |= 0b00000010;
                         if (BC.High == 0) AF.Low |= 0b01000000; else AF.Low &= 0b10111111;
                         return 16;
                     }
                 // IND, INDR and OTDR are INI, INIR and OTIR with HL counting down.
                 case 0xAA: // IND
                     {
-                        byte val = _simpleIoBus.ReadPort(BC.Word); WriteMemory(HL.Word, val); BC.High--; HL.Word--; AF.Low |= 0b00000010;
+                        byte val = _ioBus.ReadPort(BC.Word); WriteMemory(HL.Word, val); BC.High--; HL.Word--; AF.Low |= 0b00000010;
                         if (BC.High == 0) AF.Low |= 0b01000000; else AF.Low &= 0b10111111;
                         return 16;
                     }
                 case 0xBA: // INDR
                     {
-                        byte val = _simpleIoBus.ReadPort(BC.Word); WriteMemory(HL.Word, val); BC.High--; HL.Word--; AF.Low |= 0b00000010;
+                        byte val = _ioBus.ReadPort(BC.Word); WriteMemory(HL.Word, val); BC.High--; HL.Word--; AF.Low |= 0b00000010;
                         if (BC.High != 0) { AF.Low &= 0b10111111; PC -= 2; return 21; }
                         AF.Low |= 0b01000000; return 16;
                     }
                 case 0xBB: // OTDR
                     {
-                        byte val = ReadMemory(HL.Word); BC.High--; _simpleIoBus.WritePort(BC.Word, val); HL.Word--; AF.Low |= 0b00000010;
+                        byte val = ReadMemory(HL.Word); BC.High--; _ioBus.WritePort(BC.Word, val); HL.Word--; AF.Low |= 0b00000010;
                         if (BC.High != 0) { AF.Low &= 0b10111111; PC -= 2; return 21; }
                         AF.Low |= 0b01000000; return 16;
                     }

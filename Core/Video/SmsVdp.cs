@@ -167,10 +167,10 @@ public class SmsVdp
     private void RenderScanline(int screenY)
     {
         // Register 2 bits 1 to 3 select the name table base, e.g. 0x0E gives 0x3800.
-        var bgPatternBase = (ushort)((Registers[2] & 0x0E) << 10);
+        var nameTableBase = (ushort)((Registers[2] & 0x0E) << 10);
         var scrollX = Registers[8];
         var scrollY = Registers[9];
-        var maskTopRow = (Registers[0] & 0x80) != 0;
+        var lockVScroll = (Registers[0] & 0x80) != 0;
         var lockHScroll = (Registers[0] & 0x40) != 0;
         var maskFirstColumn = (Registers[0] & 0x20) != 0;
         
@@ -201,7 +201,7 @@ public class SmsVdp
             else
             {
                 var vScroll = scrollY;
-                if (maskTopRow && screenX >= 192) vScroll = 0;
+                if (lockVScroll && screenX >= 192) vScroll = 0;
 
                 // The tile map is 28 rows tall, so scrolled rows wrap at 224.
                 var scrolledY = (screenY + vScroll) % 224;
@@ -218,7 +218,7 @@ public class SmsVdp
 
                 // Each name table entry is two bytes and a row holds 32 entries, hence 64 bytes
                 // per row.
-                var nameTableAddr = (ushort)(bgPatternBase + (tileRow * 64) + (tileCol * 2));
+                var nameTableAddr = (ushort)(nameTableBase + (tileRow * 64) + (tileCol * 2));
 
                 var tileInfo = (ushort)((VRAM[nameTableAddr + 1] << 8) | VRAM[nameTableAddr]);
                 var tileIndex = tileInfo & 0x01FF;
