@@ -79,7 +79,6 @@ namespace Desktop
             UpdateDisplay();
             UpdateStackView();
             UpdateDisassemblyView();
-            _mainForm = mainForm;
         }
         private void CpuRun_Click(object sender, EventArgs e)
         {
@@ -175,7 +174,7 @@ namespace Desktop
             lblTStates.Text = $"T-States: {_cpu.TotalTStates}";
             // Frame statistics come from the main form, not from the CPU.
             lblFrames.Text = $"Frames Rendered: {_mainForm.TotalFrameCount}";
-            lblFrameTime.Text = $"Frame Time: {(float)_mainForm.FrameTime:F1}ms";
+            lblFrameTime.Text = $"Frame Time: {_mainForm.FrameTime:F1}ms";
             lblFPS.Text = $"FPS: {_mainForm.FramesPerSecond:F2}";
             UpdateMemoryView();
             UpdateStackView();
@@ -527,9 +526,8 @@ namespace Desktop
                     // register from the same order as the register table: 0x8E gives index 6,
                     // which is (HL).
                     case >= 0x88 and <= 0x8F:
-                        string[] aluRegs = { "B", "C", "D", "E", "H", "L", "(HL)", "A" };
                         // Subtract 0x88 to get an index from 0 to 7
-                        asm = $"ADC A, {aluRegs[op - 0x88]}";
+                        asm = $"ADC A, {regs[op - 0x88]}";
                         instructionLength = 1;
                         break;
                     case 0x90: asm = "SUB B"; break;

@@ -209,8 +209,7 @@ namespace Core.Cpu
         { 
             ApplyWaitStates(PC);
             // PC wraps from 0xFFFF to 0x0000 after the fetch.
-            byte val = _memory.Read(PC++);
-            return val;
+            return _memory.Read(PC++);
         }
 
         private ushort FetchWord() 
@@ -1281,8 +1280,8 @@ namespace Core.Cpu
                 case 0x2E: IX.Low = FetchByte(); return 11;
                 // The displacement is signed, -128 to 127, and the address wraps: IX = 0x0005 with
                 // offset -10 gives 0xFFFB.
-                case 0x34: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IX.Word + off); byte v = ReadMemory(a); byte res = Inc8(v); WriteMemory(a, res); return 23; }
-                case 0x35: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IX.Word + off); byte v = ReadMemory(a); byte res = Dec8(v); WriteMemory(a, res); return 23; }
+                case 0x34: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IX.Word + off); WriteMemory(a, Inc8(ReadMemory(a))); return 23; }
+                case 0x35: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IX.Word + off); WriteMemory(a, Dec8(ReadMemory(a))); return 23; }
                 case 0x36: { sbyte off = (sbyte)FetchByte(); byte val = FetchByte(); ushort a = (ushort)(IX.Word + off); WriteMemory(a, val); return 19; }
                 case 0x46: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IX.Word + off); BC.High = ReadMemory(a); return 19; }
                 case 0x4E: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IX.Word + off); BC.Low = ReadMemory(a); return 19; }
@@ -1421,9 +1420,6 @@ namespace Core.Cpu
         private int ExecuteFDPrefix()
         {
             byte fd = FetchByte();
-            // ea and t are scratch values shared by several FD cases.
-            ushort ea = 0;
-            byte t = 0;
             switch (fd)
             {
                 case 0x09: Add16(ref IY, BC.Word); return 15;
@@ -1440,27 +1436,27 @@ namespace Core.Cpu
                 case 0x2C: IY.Low = Inc8(IY.Low); return 8;
                 case 0x2D: IY.Low = Dec8(IY.Low); return 8;
                 case 0x2E: IY.Low = FetchByte(); return 11;
-                case 0x34: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IY.Word + off); byte v = ReadMemory(a); byte res = Inc8(v); WriteMemory(a, res); return 23; }
-                case 0x35: { sbyte off = (sbyte)FetchByte(); ea = (ushort)(IY.Word + off); t = ReadMemory(ea); t = Dec8(t); WriteMemory(ea, t); return 23; }
-                case 0x36: { sbyte off = (sbyte)FetchByte(); byte val = FetchByte(); ea = (ushort)(IY.Word + off); WriteMemory(ea, val); return 19; }
+                case 0x34: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IY.Word + off); WriteMemory(a, Inc8(ReadMemory(a))); return 23; }
+                case 0x35: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IY.Word + off); WriteMemory(a, Dec8(ReadMemory(a))); return 23; }
+                case 0x36: { sbyte off = (sbyte)FetchByte(); byte val = FetchByte(); ushort a = (ushort)(IY.Word + off); WriteMemory(a, val); return 19; }
                 case 0x39: Add16(ref IY, SP); return 15;
-                case 0x46: { sbyte off = (sbyte)FetchByte(); ea = (ushort)(IY.Word + off); BC.High = ReadMemory(ea); return 19; }
+                case 0x46: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IY.Word + off); BC.High = ReadMemory(a); return 19; }
                 case 0x4E: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IY.Word + off); BC.Low = ReadMemory(a); return 19; }
                 case 0x56: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IY.Word + off); DE.High = ReadMemory(a); return 19; }
                 case 0x5E: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IY.Word + off); DE.Low = ReadMemory(a); return 19; }
                 case 0x66: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IY.Word + off); HL.High = ReadMemory(a); return 19; }
                 case 0x6E: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IY.Word + off); HL.Low = ReadMemory(a); return 19; }
                 case 0x70: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IY.Word + off); WriteMemory(a, BC.High); return 19; }
-                case 0x71: { sbyte off = (sbyte)FetchByte(); ea = (ushort)(IY.Word + off); WriteMemory(ea, BC.Low); return 19; }
+                case 0x71: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IY.Word + off); WriteMemory(a, BC.Low); return 19; }
                 case 0x72: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IY.Word + off); WriteMemory(a, DE.High); return 19; }
                 case 0x73: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IY.Word + off); WriteMemory(a, DE.Low); return 19; }
                 case 0x74: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IY.Word + off); WriteMemory(a, HL.High); return 19; }
-                case 0x75: { sbyte off = (sbyte)FetchByte(); ea = (ushort)(IY.Word + off); WriteMemory(ea, HL.Low); return 19; }
+                case 0x75: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IY.Word + off); WriteMemory(a, HL.Low); return 19; }
                 case 0x77: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IY.Word + off); WriteMemory(a, AF.High); return 19; }
                 case 0x7E: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IY.Word + off); AF.High = ReadMemory(a); return 19; }
                 case 0x84: AddA(IY.High); return 8;
                 case 0x85: AddA(IY.Low); return 8;
-                case 0x86: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IY.Word + off); byte v = ReadMemory(a); AddA(v); return 19; }
+                case 0x86: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IY.Word + off); AddA(ReadMemory(a)); return 19; }
                 case 0x8E: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IY.Word + off); AdcA(ReadMemory(a)); return 19; }
                 case 0x9E: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IY.Word + off); SbcA(ReadMemory(a)); return 19; }
                 case 0xA6: { sbyte off = (sbyte)FetchByte(); ushort a = (ushort)(IY.Word + off); And(ReadMemory(a)); return 19; }
@@ -1510,8 +1506,8 @@ namespace Core.Cpu
                 {
                     sbyte disp = (sbyte)FetchByte();
                     byte op = FetchByte();
-                    ea = (ushort)(IY.Word + disp);
-                    t = ReadMemory(ea);
+                    ushort a = (ushort)(IY.Word + disp);
+                    byte val = ReadMemory(a);
                     int cat = op >> 6;
                     int bit = (op >> 3) & 7;
                     byte mask = (byte)(1 << bit);
@@ -1520,17 +1516,17 @@ namespace Core.Cpu
                     {
                         case 0:
                             int shift = (op >> 3) & 7;
-                            t = PerformShift(shift, t);
-                            WriteMemory(ea, t);
-                            if (reg != 6) { switch (reg) { case 0: BC.High = t; break; case 1: BC.Low = t; break; case 2: DE.High = t; break; case 3: DE.Low = t; break; case 4: HL.High = t; break; case 5: HL.Low = t; break; case 7: AF.High = t; break; } }
+                            val = PerformShift(shift, val);
+                            WriteMemory(a, val);
+                            if (reg != 6) { switch (reg) { case 0: BC.High = val; break; case 1: BC.Low = val; break; case 2: DE.High = val; break; case 3: DE.Low = val; break; case 4: HL.High = val; break; case 5: HL.Low = val; break; case 7: AF.High = val; break; } }
                             return 23;
                         case 1:
                             AF.Low &= 0b00000001; AF.Low |= FlagH;
-                            if ((t & mask) == 0) AF.Low |= FlagZ | FlagPV;
+                            if ((val & mask) == 0) AF.Low |= FlagZ | FlagPV;
                             else if (bit == 7) AF.Low |= FlagS;
                             return 20;
-                        case 2: t &= (byte)~mask; WriteMemory(ea, t); return 23;
-                        case 3: t |= mask; WriteMemory(ea, t); return 23;
+                        case 2: val &= (byte)~mask; WriteMemory(a, val); return 23;
+                        case 3: val |= mask; WriteMemory(a, val); return 23;
                         default: throw new Exception("Invalid bitwise operation.");
                     }
                 }

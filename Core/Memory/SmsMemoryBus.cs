@@ -83,14 +83,7 @@ public class SmsMemoryBus : IMemory
         {
             _mapperControl = value;
         }
-        else if (address == 0xFFFD)
-        {
-            _romBank0 = value;
-        }
-
-        _workRam[address & 0x1FFF] = value;
-
-        if (address == 0xFFFD) _romBank0 = value;
+        else if (address == 0xFFFD) _romBank0 = value;
         else if (address == 0xFFFE) _romBank1 = value;
         else if (address == 0xFFFF) _romBank2 = value;
     }

@@ -90,7 +90,7 @@ public class SmsVdp
         }
         else
         {
-            _controlWord = (ushort)((_controlWord & 0x00FF) | ((ushort)value << 8));
+            _controlWord = (ushort)((_controlWord & 0x00FF) | (value << 8));
             _isSecondControlByte = false;
             var type = (_controlWord >> 14) & 0x03;
 
