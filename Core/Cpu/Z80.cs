@@ -30,7 +30,7 @@ namespace Core.Cpu
                 }
                 // An even number of set bits stores 0x04, the P/V position, so callers can OR the
                 // entry into F directly: 0x03 gives 0x04 and 0x01 gives 0.
-                ParityTable[i] = (byte)((p % 2 == 0) ? 0b100 : 0);
+                ParityTable[i] = (byte)((p % 2 == 0) ? FlagPV : 0);
             }
         }
         public long TotalTStates { get; set; }
@@ -293,14 +293,14 @@ namespace Core.Cpu
             int a = AF.High - value;
             byte flags = 0;
 
-            if ((a & 0x80) != 0) flags |= 0x80;                  // Sign
-            if ((byte)a == 0) flags |= 0b01000000;                 // Zero
-            if (((AF.High & 0x0F) - (value & 0x0F)) < 0) flags |= 0x10;   // Half Carry
+            if ((a & 0x80) != 0) flags |= FlagS;
+            if ((byte)a == 0) flags |= FlagZ;
+            if (((AF.High & 0x0F) - (value & 0x0F)) < 0) flags |= FlagH;
             // Overflow needs operands of different sign and a result whose sign differs from A:
             // 0x80 - 0x01 = 0x7F sets it.
-            if (((AF.High ^ value) & (AF.High ^ a) & 0x80) != 0) flags |= 0x04; // Overflow
-            flags |= 0x02;                                       // N flag
-            if (a < 0) flags |= 0x01;                              // Carry
+            if (((AF.High ^ value) & (AF.High ^ a) & 0x80) != 0) flags |= FlagPV;
+            flags |= FlagN;
+            if (a < 0) flags |= FlagC;
 
             // CP takes X and Y from the operand, while SUB takes them from the result.
             flags |= (byte)((isCompare ? value : a) & 0x28);     // X/Y flags
@@ -313,17 +313,17 @@ namespace Core.Cpu
         private void SbcA(byte value)
         {
             byte a = AF.High;
-            byte carry = (byte)(AF.Low & 0x01);
+            byte carry = (byte)(AF.Low & FlagC);
             int result = a - value - carry;
 
             byte flags = 0;
-            if ((result & 0x80) != 0) flags |= 0x80;
-            if ((byte)result == 0) flags |= 0b01000000;
+            if ((result & 0x80) != 0) flags |= FlagS;
+            if ((byte)result == 0) flags |= FlagZ;
             // The half borrow includes the incoming carry, so 0x10 - 0x00 - 1 borrows from bit 4.
-            if (((a & 0x0F) - (value & 0x0F) - carry) < 0) flags |= 0x10;
-            if (((a ^ value) & (a ^ result) & 0x80) != 0) flags |= 0x04;
-            flags |= 0x02;
-            if (result < 0) flags |= 0x01;
+            if (((a & 0x0F) - (value & 0x0F) - carry) < 0) flags |= FlagH;
+            if (((a ^ value) & (a ^ result) & 0x80) != 0) flags |= FlagPV;
+            flags |= FlagN;
+            if (result < 0) flags |= FlagC;
             flags |= (byte)(result & 0x28);
 
             AF.Low = flags;
@@ -333,16 +333,16 @@ namespace Core.Cpu
         private void Sbc16(ushort value)
         {
             int hl = HL.Word;
-            int carry = AF.Low & 0x01;
+            int carry = AF.Low & FlagC;
             int result = hl - value - carry;
 
             byte flags = 0;
-            if ((result & 0x8000) != 0) flags |= 0x80;
-            if ((ushort)result == 0) flags |= 0b01000000;
-            if (((hl & 0x0FFF) - (value & 0x0FFF) - carry) < 0) flags |= 0b00010000;
-            if ((((hl ^ value) & (hl ^ result)) & 0x8000) != 0) flags |= 0b00000100;
-            flags |= 0b00000010; // N flag
-            if (result < 0) flags |= 0b00000001;
+            if ((result & 0x8000) != 0) flags |= FlagS;
+            if ((ushort)result == 0) flags |= FlagZ;
+            if (((hl & 0x0FFF) - (value & 0x0FFF) - carry) < 0) flags |= FlagH;
+            if ((((hl ^ value) & (hl ^ result)) & 0x8000) != 0) flags |= FlagPV;
+            flags |= FlagN;
+            if (result < 0) flags |= FlagC;
             // For 16-bit results, X and Y come from bits 11 and 13, which sit at bits 3 and 5 of
             // the high byte.
             flags |= (byte)((result >> 8) & 0x28);
@@ -355,17 +355,17 @@ namespace Core.Cpu
         {
             int hl = HL.Word;
             int val = value;
-            int carry = AF.Low & 0x01;
+            int carry = AF.Low & FlagC;
             int res = hl - val - carry;
 
-            byte f = 0b00000010;
-            if (((res >> 8) & 0xFF & 0x80) != 0) f |= 0b10000000;
-            if (((res & 0xFFFF) == 0)) f |= 0b01000000;
+            byte f = FlagN;
+            if (((res >> 8) & 0xFF & 0x80) != 0) f |= FlagS;
+            if (((res & 0xFFFF) == 0)) f |= FlagZ;
             // A borrow out of the low 12 bits leaves bit 12 set in the int difference: 0x1000 -
             // 0x0001 gives 0x000 - 0x001 = -1, which has bit 12 set.
-            if ((((hl & 0x0FFF) - (val & 0x0FFF) - carry) & 0x1000) != 0) f |= 0b00010000;
-            if ((((hl ^ val) & (hl ^ res) & 0x8000) != 0)) f |= 0b00000100;
-            if (res < 0) f |= 0b00000001;
+            if ((((hl & 0x0FFF) - (val & 0x0FFF) - carry) & 0x1000) != 0) f |= FlagH;
+            if ((((hl ^ val) & (hl ^ res) & 0x8000) != 0)) f |= FlagPV;
+            if (res < 0) f |= FlagC;
             f |= (byte)((res >> 8) & 0x28);
 
             AF.Low = f;
@@ -376,16 +376,16 @@ namespace Core.Cpu
         private byte Dec8(byte value)
         {
             byte result = (byte)(value - 1);
-            byte cFlag = (byte)(AF.Low & 0x01);
+            byte cFlag = (byte)(AF.Low & FlagC);
             byte flags = 0b00000000;
-            if ((result & 0x80) != 0) flags |= 0b10000000;
-            if (result == 0) flags |= 0b01000000;
+            if ((result & 0x80) != 0) flags |= FlagS;
+            if (result == 0) flags |= FlagZ;
             // DEC borrows from bit 4 exactly when the old low nibble was 0, for example 0x10
             // becomes 0x0F.
-            if ((value & 0x0F) == 0) flags |= 0b00010000;
+            if ((value & 0x0F) == 0) flags |= FlagH;
             // 0x80 is the only input whose decrement crosses from negative to positive (to 0x7F).
-            if (value == 0x80) flags |= 0b00000100;
-            flags |= 0b00000010; // N flag
+            if (value == 0x80) flags |= FlagPV;
+            flags |= FlagN;
             // INC and DEC leave carry as it was.
             flags |= cFlag;
             flags |= (byte)(result & 0x28);
@@ -396,15 +396,15 @@ namespace Core.Cpu
         private byte Inc8(byte value)
         {
             byte result = (byte)(value + 1);
-            byte cFlag = (byte)(AF.Low & 0x01);
+            byte cFlag = (byte)(AF.Low & FlagC);
             byte flags = 0b00000000;
-            if ((result & 0x80) != 0) flags |= 0b10000000;
-            if (result == 0) flags |= 0b01000000;
+            if ((result & 0x80) != 0) flags |= FlagS;
+            if (result == 0) flags |= FlagZ;
             // INC carries out of bit 3 only from a low nibble of 0xF, for example 0x0F becomes
             // 0x10.
-            if ((value & 0x0F) == 0x0F) flags |= 0b00010000;
+            if ((value & 0x0F) == 0x0F) flags |= FlagH;
             // 0x7F is the only input whose increment overflows into a negative value (0x80).
-            if (value == 0x7F) flags |= 0b00000100;
+            if (value == 0x7F) flags |= FlagPV;
             flags |= cFlag;
             flags |= (byte)(result & 0x28);
             AF.Low = flags;
@@ -415,9 +415,9 @@ namespace Core.Cpu
         {
             AF.High &= value;
             // AND always sets H and clears N and C; OR and XOR below clear H as well.
-            AF.Low = 0x10;
-            if ((AF.High & 0x80) != 0) AF.Low |= 0b10000000;
-            if (AF.High == 0) AF.Low |= 0b01000000;
+            AF.Low = FlagH;
+            if ((AF.High & 0x80) != 0) AF.Low |= FlagS;
+            if (AF.High == 0) AF.Low |= FlagZ;
             AF.Low |= ParityTable[AF.High];
             AF.Low |= (byte)(AF.High & 0x28);
         }
@@ -426,8 +426,8 @@ namespace Core.Cpu
         {
             AF.High |= value;
             AF.Low = 0x00;
-            if ((AF.High & 0x80) != 0) AF.Low |= 0b10000000;
-            if (AF.High == 0) AF.Low |= 0b01000000;
+            if ((AF.High & 0x80) != 0) AF.Low |= FlagS;
+            if (AF.High == 0) AF.Low |= FlagZ;
             AF.Low |= ParityTable[AF.High];
             AF.Low |= (byte)(AF.High & 0x28);
         }
@@ -436,8 +436,8 @@ namespace Core.Cpu
         {
             AF.High ^= value;
             AF.Low = 0x00;
-            if ((AF.High & 0x80) != 0) AF.Low |= 0b10000000;
-            if (AF.High == 0) AF.Low |= 0b01000000;
+            if ((AF.High & 0x80) != 0) AF.Low |= FlagS;
+            if (AF.High == 0) AF.Low |= FlagZ;
             AF.Low |= ParityTable[AF.High];
             AF.Low |= (byte)(AF.High & 0x28);
         }
@@ -472,17 +472,17 @@ namespace Core.Cpu
             int result = oldA + operand;
             AF.High = (byte)result;
             byte flags = 0b00000000;
-            if ((AF.High & 0x80) != 0) flags |= 0b10000000;
-            if (AF.High == 0) flags |= 0b01000000;
-            if (((oldA & 0x0F) + (operand & 0x0F)) > 0x0F) flags |= 0b00010000;
+            if ((AF.High & 0x80) != 0) flags |= FlagS;
+            if (AF.High == 0) flags |= FlagZ;
+            if (((oldA & 0x0F) + (operand & 0x0F)) > 0x0F) flags |= FlagH;
 
             // Signed overflow happens only when both operands share a sign and the result's sign
             // differs: 0x7F + 0x01 = 0x80 sets P/V.
             bool signsAgreeBeforeOperation = ((oldA ^ operand) & 0x80) == 0;
             bool positiveSignTurnsNegative = ((oldA ^ AF.High) & 0x80) != 0;
-            if (signsAgreeBeforeOperation && positiveSignTurnsNegative) flags |= 0b00000100;
+            if (signsAgreeBeforeOperation && positiveSignTurnsNegative) flags |= FlagPV;
 
-            if (result > 0xFF) flags |= 0b00000001;
+            if (result > 0xFF) flags |= FlagC;
             flags |= (byte)(AF.High & 0x28);
             AF.Low = flags;
         }
@@ -490,17 +490,17 @@ namespace Core.Cpu
         private void AdcA(byte operand)
         {
             int a = AF.High;
-            int carry = AF.Low & 0x01;
+            int carry = AF.Low & FlagC;
             int result = a + operand + carry;
             byte flags = 0;
 
-            if ((result & 0x80) != 0) flags |= 0b10000000;
-            if ((result & 0xFF) == 0) flags |= 0b01000000;
-            if (((a & 0x0F) + (operand & 0x0F) + carry) > 0x0F) flags |= 0b00010000;
+            if ((result & 0x80) != 0) flags |= FlagS;
+            if ((result & 0xFF) == 0) flags |= FlagZ;
+            if (((a & 0x0F) + (operand & 0x0F) + carry) > 0x0F) flags |= FlagH;
             // (a ^ ~operand) has bit 7 set when the operands share a sign, the same overflow rule
             // as AddA, with carry included.
-            if ((((a ^ ~operand) & (a ^ result) & 0x80) != 0)) flags |= 0b00000100;
-            if (result > 0xFF) flags |= 0b00000001;
+            if ((((a ^ ~operand) & (a ^ result) & 0x80) != 0)) flags |= FlagPV;
+            if (result > 0xFF) flags |= FlagC;
             flags |= (byte)(result & 0x28);
 
             AF.Low = flags;
@@ -510,16 +510,16 @@ namespace Core.Cpu
         private void Adc16(ushort value)
         {
             int hl = HL.Word;
-            int carry = AF.Low & 0x01;
+            int carry = AF.Low & FlagC;
             int result = hl + value + carry;
             byte flags = 0;
 
-            if ((result & 0x8000) != 0) flags |= 0b10000000;
-            if ((result & 0xFFFF) == 0) flags |= 0b01000000;
+            if ((result & 0x8000) != 0) flags |= FlagS;
+            if ((result & 0xFFFF) == 0) flags |= FlagZ;
             // The carry in is part of the half-carry test, so 0x0FFF + 0 + 1 sets H.
-            if (((hl & 0x0FFF) + (value & 0x0FFF) + carry) > 0x0FFF) flags |= 0b00010000;
-            if ((((hl ^ ~value) & (hl ^ result) & 0x8000) != 0)) flags |= 0b00000100;
-            if (result > 0xFFFF) flags |= 0b00000001;
+            if (((hl & 0x0FFF) + (value & 0x0FFF) + carry) > 0x0FFF) flags |= FlagH;
+            if ((((hl ^ ~value) & (hl ^ result) & 0x8000) != 0)) flags |= FlagPV;
+            if (result > 0xFFFF) flags |= FlagC;
             flags |= (byte)((result >> 8) & 0x28);
 
             AF.Low = flags;
@@ -530,17 +530,17 @@ namespace Core.Cpu
         {
             int hl = HL.Word;
             int val = value;
-            int carry = AF.Low & 0x01;
+            int carry = AF.Low & FlagC;
             int res = hl + val + carry;
 
             byte f = 0b00000000;
-            if (((res >> 8) & 0xFF & 0x80) != 0) f |= 0b10000000;
-            if (((res & 0xFFFF) == 0)) f |= 0b01000000;
+            if (((res >> 8) & 0xFF & 0x80) != 0) f |= FlagS;
+            if (((res & 0xFFFF) == 0)) f |= FlagZ;
             // In the int sum, a carry out of the low 12 bits appears as bit 12.
-            if ((((hl & 0x0FFF) + (val & 0x0FFF) + carry) & 0x1000) != 0) f |= 0b00010000;
-            if ((((hl ^ ~val) & (hl ^ res) & 0x8000) != 0)) f |= 0b00000100;
+            if ((((hl & 0x0FFF) + (val & 0x0FFF) + carry) & 0x1000) != 0) f |= FlagH;
+            if ((((hl ^ ~val) & (hl ^ res) & 0x8000) != 0)) f |= FlagPV;
             // Carry is bit 16 of the int sum, for example 0xFFFF + 0x0001 = 0x10000.
-            if ((res & 0x10000) != 0) f |= 0b00000001;
+            if ((res & 0x10000) != 0) f |= FlagC;
             f |= (byte)((res >> 8) & 0x28);
 
             AF.Low = f;
@@ -554,7 +554,7 @@ namespace Core.Cpu
         private byte PerformShift(int shiftType, byte val)
         {
             bool carry = false;
-            bool cFlag = (AF.Low & 0b00000001) != 0;
+            bool cFlag = (AF.Low & FlagC) != 0;
 
             switch (shiftType)
             {
@@ -573,9 +573,9 @@ namespace Core.Cpu
             }
 
             byte f = 0;
-            if (carry) f |= 0b00000001;
-            if ((val & 0x80) != 0) f |= 0b10000000;
-            if (val == 0) f |= 0b01000000;
+            if (carry) f |= FlagC;
+            if ((val & 0x80) != 0) f |= FlagS;
+            if (val == 0) f |= FlagZ;
             f |= ParityTable[val];
             f |= (byte)(val & 0x28);
             AF.Low = f;
@@ -684,7 +684,7 @@ namespace Core.Cpu
                 case 0x16: { DE.High = FetchByte(); return 7; }        // LD D, n
 
                 case 0x17: // RLA
-                    oldCarry = (byte)(AF.Low & 0x01);
+                    oldCarry = (byte)(AF.Low & FlagC);
                     byte rlaMSB = (byte)((AF.High & 0x80) != 0 ? 1 : 0);
                     // RLA shifts the old carry into bit 0, and the old bit 7 becomes the new
                     // carry.
@@ -703,7 +703,7 @@ namespace Core.Cpu
                 case 0x1E: { DE.Low = FetchByte(); return 7; }         // LD E, n
 
                 case 0x1F: // RRA
-                    oldCarry = (byte)(AF.Low & 0x01);
+                    oldCarry = (byte)(AF.Low & FlagC);
                     byte rraLSB = (byte)(AF.High & 0x01);
                     // RRA shifts the old carry into bit 7, and the old bit 0 becomes the new
                     // carry.
@@ -713,7 +713,7 @@ namespace Core.Cpu
                     f1F |= (byte)(AF.High & (FlagY | FlagX));
                     AF.Low = f1F;
                     return 4;
-                case 0x20: { offset = (sbyte)FetchByte(); if ((AF.Low & 0b01000000) == 0) { PC = (ushort)(PC + offset); return 12; } return 7; }
+                case 0x20: { offset = (sbyte)FetchByte(); if ((AF.Low & FlagZ) == 0) { PC = (ushort)(PC + offset); return 12; } return 7; }
                 case 0x21: { HL.Word = FetchWord(); return 10; }       // LD HL, nn
                 case 0x22: { ushort a = FetchWord(); WriteMemory(a, HL.Low); WriteMemory((ushort)(a + 1), HL.High); return 16; }
                 case 0x23: { HL.Word++; return 6; }                    // INC HL
@@ -759,7 +759,7 @@ namespace Core.Cpu
                     AF.High = ofDAA;
                     // Only N survives from the old flags, so DAA after SUB still knows to subtract
                     // its correction.
-                    flagsDAA &= 0b00000010; // Keep N flag only
+                    flagsDAA &= FlagN; // Keep N flag only
                     if (cFlagSet) flagsDAA |= FlagC;
                     if (carryHalf) flagsDAA |= FlagH;
                     if ((ofDAA & 0x80) != 0) flagsDAA |= FlagS;
@@ -770,7 +770,7 @@ namespace Core.Cpu
                     AF.Low = flagsDAA;
                     return 4;
 
-                case 0x28: { offset = (sbyte)FetchByte(); if ((AF.Low & 0b01000000) != 0) { PC = (ushort)(PC + offset); return 12; } return 7; }
+                case 0x28: { offset = (sbyte)FetchByte(); if ((AF.Low & FlagZ) != 0) { PC = (ushort)(PC + offset); return 12; } return 7; }
                 case 0x29: { Add16(ref HL, HL.Word); return 11; }      // ADD HL, HL
                 case 0x2A: { ushort a = FetchWord(); HL.Low = ReadMemory(a); HL.High = ReadMemory((ushort)(a + 1)); return 16; } // LD HL, (nn)
                 case 0x2B: { HL.Word--; return 6; }                    // DEC HL
@@ -787,7 +787,7 @@ namespace Core.Cpu
                     AF.Low |= (byte)(AF.High & (FlagY | FlagX));
                     return 4;
 
-                case 0x30: { offset = (sbyte)FetchByte(); if ((AF.Low & 0b00000001) == 0) { PC = (ushort)(PC + offset); return 12; } return 7; }
+                case 0x30: { offset = (sbyte)FetchByte(); if ((AF.Low & FlagC) == 0) { PC = (ushort)(PC + offset); return 12; } return 7; }
                 case 0x31: { SP = FetchWord(); return 10; }            // LD SP, nn
                 case 0x32: { ushort a = FetchWord(); WriteMemory(a, AF.High); return 13; } // LD (nn), A
                 case 0x33: { SP++; return 6; }                         // INC SP
@@ -802,7 +802,7 @@ namespace Core.Cpu
                     AF.Low |= (byte)(AF.High & (FlagY | FlagX));
                     return 4;
 
-                case 0x38: { offset = (sbyte)FetchByte(); if ((AF.Low & 0b00000001) != 0) { PC = (ushort)(PC + offset); return 12; } return 7; }
+                case 0x38: { offset = (sbyte)FetchByte(); if ((AF.Low & FlagC) != 0) { PC = (ushort)(PC + offset); return 12; } return 7; }
                 case 0x39: { Add16(ref HL, SP); return 11; }           // ADD HL, SP
                 case 0x3A: { ushort a = FetchWord(); AF.High = ReadMemory(a); return 13; } // LD A, (nn)
                 case 0x3B: { SP--; return 6; }                         // DEC SP
@@ -854,34 +854,34 @@ namespace Core.Cpu
                 case 0xB8: SubA(BC.High, isCompare: true); return 4; case 0xB9: SubA(BC.Low, isCompare: true); return 4; case 0xBA: SubA(DE.High, isCompare: true); return 4; case 0xBB: SubA(DE.Low, isCompare: true); return 4; case 0xBC: SubA(HL.High, isCompare: true); return 4; case 0xBD: SubA(HL.Low, isCompare: true); return 4; case 0xBE: SubA(ReadMemory(HL.Word), isCompare: true); return 7; case 0xBF: SubA(AF.High, isCompare: true); return 4;
 
                 // --- Flow Control: Returns & Jumps ---
-                case 0xC0: if ((AF.Low & 0b01000000) == 0) { PC = Pop(); return 11; } return 5;
-                case 0xE0: if ((AF.Low & 0b00000100) == 0) { PC = Pop(); return 11; } return 5;
-                case 0xE8: if ((AF.Low & 0b00000100) != 0) { PC = Pop(); return 11; } return 5;
-                case 0xF0: if ((AF.Low & 0b10000000) == 0) { PC = Pop(); return 11; } return 5;
-                case 0xF8: if ((AF.Low & 0b10000000) != 0) { PC = Pop(); return 11; } return 5;
+                case 0xC0: if ((AF.Low & FlagZ) == 0) { PC = Pop(); return 11; } return 5;
+                case 0xE0: if ((AF.Low & FlagPV) == 0) { PC = Pop(); return 11; } return 5;
+                case 0xE8: if ((AF.Low & FlagPV) != 0) { PC = Pop(); return 11; } return 5;
+                case 0xF0: if ((AF.Low & FlagS) == 0) { PC = Pop(); return 11; } return 5;
+                case 0xF8: if ((AF.Low & FlagS) != 0) { PC = Pop(); return 11; } return 5;
                 case 0xC1: BC.Word = Pop(); return 10;
-                case 0xC2: { ushort a = FetchWord(); if ((AF.Low & 0b01000000) == 0) PC = a; return 10; }
-                case 0xCA: { ushort a = FetchWord(); if ((AF.Low & 0b01000000) != 0) PC = a; return 10; }
-                case 0xD2: { ushort a = FetchWord(); if ((AF.Low & 0b00000001) == 0) PC = a; return 10; }
-                case 0xDA: { ushort a = FetchWord(); if ((AF.Low & 0b00000001) != 0) PC = a; return 10; }
+                case 0xC2: { ushort a = FetchWord(); if ((AF.Low & FlagZ) == 0) PC = a; return 10; }
+                case 0xCA: { ushort a = FetchWord(); if ((AF.Low & FlagZ) != 0) PC = a; return 10; }
+                case 0xD2: { ushort a = FetchWord(); if ((AF.Low & FlagC) == 0) PC = a; return 10; }
+                case 0xDA: { ushort a = FetchWord(); if ((AF.Low & FlagC) != 0) PC = a; return 10; }
                 // The port address puts A in the high byte and the immediate byte in the low byte:
                 // A = 0x12 and n = 0xFE give port 0x12FE.
                 case 0xDB: { byte n = FetchByte(); ushort p = (ushort)((AF.High << 8) | n); AF.High = _ioBus.ReadPort(p); return 11; }
-                case 0xE2: { ushort a = FetchWord(); if ((AF.Low & 0b00000100) == 0) PC = a; return 10; }
-                case 0xEA: { ushort a = FetchWord(); if ((AF.Low & 0b00000100) != 0) PC = a; return 10; }
-                case 0xF2: { ushort a = FetchWord(); if ((AF.Low & 0b10000000) == 0) PC = a; return 10; }
-                case 0xFA: { ushort a = FetchWord(); if ((AF.Low & 0b10000000) != 0) PC = a; return 10; }
+                case 0xE2: { ushort a = FetchWord(); if ((AF.Low & FlagPV) == 0) PC = a; return 10; }
+                case 0xEA: { ushort a = FetchWord(); if ((AF.Low & FlagPV) != 0) PC = a; return 10; }
+                case 0xF2: { ushort a = FetchWord(); if ((AF.Low & FlagS) == 0) PC = a; return 10; }
+                case 0xFA: { ushort a = FetchWord(); if ((AF.Low & FlagS) != 0) PC = a; return 10; }
                 case 0xC3: PC = FetchWord(); return 10;
 
                 // --- CALLs ---
-                case 0xC4: { ushort t = FetchWord(); if ((AF.Low & 0b01000000) == 0) { Push(PC); PC = t; return 17; } return 10; }
-                case 0xCC: { ushort t = FetchWord(); if ((AF.Low & 0b01000000) != 0) { Push(PC); PC = t; return 17; } return 10; }
-                case 0xD4: { ushort t = FetchWord(); if ((AF.Low & 0b00000001) == 0) { Push(PC); PC = t; return 17; } return 10; }
-                case 0xDC: { ushort t = FetchWord(); if ((AF.Low & 0b00000001) != 0) { Push(PC); PC = t; return 17; } return 10; }
-                case 0xE4: { ushort t = FetchWord(); if ((AF.Low & 0b00000100) == 0) { Push(PC); PC = t; return 17; } return 10; }
-                case 0xEC: { ushort t = FetchWord(); if ((AF.Low & 0b00000100) != 0) { Push(PC); PC = t; return 17; } return 10; }
-                case 0xF4: { ushort t = FetchWord(); if ((AF.Low & 0b10000000) == 0) { Push(PC); PC = t; return 17; } return 10; }
-                case 0xFC: { ushort t = FetchWord(); if ((AF.Low & 0b10000000) != 0) { Push(PC); PC = t; return 17; } return 10; }
+                case 0xC4: { ushort t = FetchWord(); if ((AF.Low & FlagZ) == 0) { Push(PC); PC = t; return 17; } return 10; }
+                case 0xCC: { ushort t = FetchWord(); if ((AF.Low & FlagZ) != 0) { Push(PC); PC = t; return 17; } return 10; }
+                case 0xD4: { ushort t = FetchWord(); if ((AF.Low & FlagC) == 0) { Push(PC); PC = t; return 17; } return 10; }
+                case 0xDC: { ushort t = FetchWord(); if ((AF.Low & FlagC) != 0) { Push(PC); PC = t; return 17; } return 10; }
+                case 0xE4: { ushort t = FetchWord(); if ((AF.Low & FlagPV) == 0) { Push(PC); PC = t; return 17; } return 10; }
+                case 0xEC: { ushort t = FetchWord(); if ((AF.Low & FlagPV) != 0) { Push(PC); PC = t; return 17; } return 10; }
+                case 0xF4: { ushort t = FetchWord(); if ((AF.Low & FlagS) == 0) { Push(PC); PC = t; return 17; } return 10; }
+                case 0xFC: { ushort t = FetchWord(); if ((AF.Low & FlagS) != 0) { Push(PC); PC = t; return 17; } return 10; }
                 
                 case 0xC5: Push(BC.Word); return 11;
                 case 0xC6: AddA(FetchByte()); return 7;
@@ -895,20 +895,20 @@ namespace Core.Cpu
                 case 0xEF: Push(PC); PC = 0x0028; return 11;
                 case 0xF7: Push(PC); PC = 0x0030; return 11;
                 case 0xFF: Push(PC); PC = 0x0038; return 11;
-                case 0xC8: if ((AF.Low & 0b01000000) != 0) { PC = Pop(); return 11; } return 5;
+                case 0xC8: if ((AF.Low & FlagZ) != 0) { PC = Pop(); return 11; } return 5;
                 case 0xC9: PC = Pop(); return 10;
                 // The CB, DD, ED and FD handlers fetch their own second byte and return the full
                 // instruction cost.
                 case 0xCB: return ExecuteCBPrefix();
                 case 0xCD: { ushort t = FetchWord(); Push(PC); PC = t; return 17; }
-                case 0xD0: if ((AF.Low & 0b00000001) == 0) { PC = Pop(); return 11; } return 5;
+                case 0xD0: if ((AF.Low & FlagC) == 0) { PC = Pop(); return 11; } return 5;
                 case 0xD1: DE.Word = Pop(); return 10;
                 // OUT (n),A builds the port the same way as IN, with A also written as the data
                 // byte.
                 case 0xD3: { byte n = FetchByte(); ushort p = (ushort)((AF.High << 8) | n); _ioBus.WritePort(p, AF.High); return 11; }
                 case 0xD5: Push(DE.Word); return 11;
                 case 0xD6: SubA(FetchByte(), isCompare: false); return 7;
-                case 0xD8: if ((AF.Low & 0b00000001) != 0) { PC = Pop(); return 11; } return 5;
+                case 0xD8: if ((AF.Low & FlagC) != 0) { PC = Pop(); return 11; } return 5;
                 case 0xD9: 
                 {
                     ushort t0 = BC.Word; BC.Word = BC_Prime.Word; BC_Prime.Word = t0;
@@ -1064,32 +1064,32 @@ namespace Core.Cpu
                         // are rebuilt.
                         AF.Low &= 0b11000001;
                         // P/V here means BC has not reached 0 after the decrement.
-                        if (BC.Word != 0) AF.Low |= 0x04;
+                        if (BC.Word != 0) AF.Low |= FlagPV;
                         // X is bit 3 and Y is bit 1 of A plus the copied byte: A = 0x01 and val =
                         // 0x02 give 0x03, so Y is set and X is clear.
                         byte n = (byte)(AF.High + val);
                         AF.Low |= (byte)(n & 0x08);
-                        if ((n & 0x02) != 0) AF.Low |= 0x20;
+                        if ((n & 0x02) != 0) AF.Low |= FlagY;
                         return 16;
                     }
                 case 0xA2: // INI
                     {
                         byte val = _ioBus.ReadPort(BC.Word);
                         WriteMemory(HL.Word, val);
-                        BC.High--; HL.Word += 1; AF.Low |= 0b00000010;
-                        if (BC.High == 0) AF.Low |= 0b01000000; else AF.Low &= 0b10111111;
+                        BC.High--; HL.Word += 1; AF.Low |= FlagN;
+                        if (BC.High == 0) AF.Low |= FlagZ; else AF.Low &= 0b10111111;
                         return 16;
                     }
                 case 0xB2: // INIR
                     {
                         byte val = _ioBus.ReadPort(BC.Word);
                         WriteMemory(HL.Word, val);
-                        BC.High--; HL.Word += 1; AF.Low |= 0b00000010;
+                        BC.High--; HL.Word += 1; AF.Low |= FlagN;
                         // Stepping PC back by 2 re-runs the two-byte ED instruction on the next
                         // Step, so each pass is one Step with 21 T-states, and the last pass costs
                         // 16.
                         if (BC.High != 0) { AF.Low &= 0b10111111; PC -= 2; return 21; }
-                        AF.Low |= 0b01000000; return 16;
+                        AF.Low |= FlagZ; return 16;
                     }
                 case 0xA3: // OUTI
                     {
@@ -1098,8 +1098,8 @@ namespace Core.Cpu
                         // B is decremented before the port is built, so the high byte of the port
                         // address is the new B.
                         _ioBus.WritePort(BC.Word, val);
-                        HL.Word += 1; AF.Low |= 0b00000010;
-                        if (BC.High == 0) AF.Low |= 0b01000000; else AF.Low &= 0b10111111;
+                        HL.Word += 1; AF.Low |= FlagN;
+                        if (BC.High == 0) AF.Low |= FlagZ; else AF.Low &= 0b10111111;
                         return 16;
                     }
                 case 0xB3: // OTIR
@@ -1107,9 +1107,9 @@ namespace Core.Cpu
                         byte val = ReadMemory(HL.Word);
                         BC.High--;
                         _ioBus.WritePort(BC.Word, val);
-                        HL.Word += 1; AF.Low |= 0b00000010;
+                        HL.Word += 1; AF.Low |= FlagN;
                         if (BC.High != 0) { AF.Low &= 0b10111111; PC -= 2; return 21; }
-                        AF.Low |= 0b01000000; return 16;
+                        AF.Low |= FlagZ; return 16;
                     }
                 case 0xB0: // LDIR
                     {
@@ -1119,8 +1119,8 @@ namespace Core.Cpu
                         AF.Low &= 0b11000001;
                         // While BC is not 0, PC is rewound and X/Y are derived as in LDI; the
                         // final pass falls through with P/V clear.
-                        if (BC.Word != 0) { AF.Low |= 0x04; PC -= 2; byte n = (byte)(AF.High + val); AF.Low |= (byte)(n & 0x08); if ((n & 0x02) != 0) AF.Low |= 0x20; return 21; }
-                        byte n2 = (byte)(AF.High + val); AF.Low |= (byte)(n2 & 0x08); if ((n2 & 0x02) != 0) AF.Low |= 0x20; return 16;
+                        if (BC.Word != 0) { AF.Low |= FlagPV; PC -= 2; byte n = (byte)(AF.High + val); AF.Low |= (byte)(n & 0x08); if ((n & 0x02) != 0) AF.Low |= FlagY; return 21; }
+                        byte n2 = (byte)(AF.High + val); AF.Low |= (byte)(n2 & 0x08); if ((n2 & 0x02) != 0) AF.Low |= FlagY; return 16;
                     }
                 case 0xA1: // CPI
                     {
@@ -1131,7 +1131,7 @@ namespace Core.Cpu
                         // nibble; carry is kept, and N is set.
                         byte f = (byte)(AF.Low & FlagC); f |= FlagN; if (BC.Word != 0) f |= FlagPV; if (((AF.High ^ val ^ r) & FlagH) != 0) f |= FlagH; if (r == 0) f |= FlagZ; if ((r & 0x80) != 0) f |= FlagS;
                         // X and Y come from A - val - H, not from r.
-                        byte n = (byte)(AF.High - val - ((f & 0x10) != 0 ? 1 : 0)); f |= (byte)(n & 0x08); if ((n & 0x02) != 0) f |= FlagY;
+                        byte n = (byte)(AF.High - val - ((f & FlagH) != 0 ? 1 : 0)); f |= (byte)(n & 0x08); if ((n & 0x02) != 0) f |= FlagY;
                         AF.Low = f;
                         return 16;
                     }
@@ -1141,7 +1141,7 @@ namespace Core.Cpu
                         byte r = (byte)(AF.High - val);
                         HL.Word++; BC.Word--;
                         byte f = (byte)(AF.Low & FlagC); f |= FlagN; if (BC.Word != 0) f |= FlagPV; if (((AF.High ^ val ^ r) & FlagH) != 0) f |= FlagH; if (r == 0) f |= FlagZ; if ((r & 0x80) != 0) f |= FlagS;
-                        byte n = (byte)(AF.High - val - ((f & 0x10) != 0 ? 1 : 0)); f |= (byte)(n & 0x08); if ((n & 0x02) != 0) f |= FlagY;
+                        byte n = (byte)(AF.High - val - ((f & FlagH) != 0 ? 1 : 0)); f |= (byte)(n & 0x08); if ((n & 0x02) != 0) f |= FlagY;
                         AF.Low = f;
                         // Repetition stops when BC reaches 0 or when a byte equals A (r == 0).
                         if (BC.Word != 0 && r != 0) { PC -= 2; return 21; }
@@ -1151,8 +1151,8 @@ namespace Core.Cpu
                     {
                         byte val = ReadMemory(HL.Word);
                         WriteMemory(DE.Word, val); HL.Word--; DE.Word--; BC.Word--;
-                        AF.Low &= 0b11000001; if (BC.Word != 0) AF.Low |= 0x04;
-                        byte n = (byte)(AF.High + val); AF.Low |= (byte)(n & 0x08); if ((n & 0x02) != 0) AF.Low |= 0x20;
+                        AF.Low &= 0b11000001; if (BC.Word != 0) AF.Low |= FlagPV;
+                        byte n = (byte)(AF.High + val); AF.Low |= (byte)(n & 0x08); if ((n & 0x02) != 0) AF.Low |= FlagY;
                         return 16;
                     }
                 case 0xA9: // CPD
@@ -1160,40 +1160,40 @@ namespace Core.Cpu
                         byte val = ReadMemory(HL.Word);
                         byte r = (byte)(AF.High - val); HL.Word--; BC.Word--;
                         byte f = (byte)(AF.Low & FlagC); f |= FlagN; if (BC.Word != 0) f |= FlagPV; if (((AF.High ^ val ^ r) & FlagH) != 0) f |= FlagH; if (r == 0) f |= FlagZ; if ((r & 0x80) != 0) f |= FlagS;
-                        byte n = (byte)(AF.High - val - ((f & 0x10) != 0 ? 1 : 0)); f |= (byte)(n & 0x08); if ((n & 0x02) != 0) f |= FlagY;
+                        byte n = (byte)(AF.High - val - ((f & FlagH) != 0 ? 1 : 0)); f |= (byte)(n & 0x08); if ((n & 0x02) != 0) f |= FlagY;
                         AF.Low = f; return 16;
                     }
                 case 0xAB: // OUTD
                     {
-                        byte val = ReadMemory(HL.Word); BC.High--; _ioBus.WritePort(BC.Word, val); HL.Word--; AF.Low |= 0b00000010;
-                        if (BC.High == 0) AF.Low |= 0b01000000; else AF.Low &= 0b10111111;
+                        byte val = ReadMemory(HL.Word); BC.High--; _ioBus.WritePort(BC.Word, val); HL.Word--; AF.Low |= FlagN;
+                        if (BC.High == 0) AF.Low |= FlagZ; else AF.Low &= 0b10111111;
                         return 16;
                     }
                 // IND, INDR and OTDR are INI, INIR and OTIR with HL counting down.
                 case 0xAA: // IND
                     {
-                        byte val = _ioBus.ReadPort(BC.Word); WriteMemory(HL.Word, val); BC.High--; HL.Word--; AF.Low |= 0b00000010;
-                        if (BC.High == 0) AF.Low |= 0b01000000; else AF.Low &= 0b10111111;
+                        byte val = _ioBus.ReadPort(BC.Word); WriteMemory(HL.Word, val); BC.High--; HL.Word--; AF.Low |= FlagN;
+                        if (BC.High == 0) AF.Low |= FlagZ; else AF.Low &= 0b10111111;
                         return 16;
                     }
                 case 0xBA: // INDR
                     {
-                        byte val = _ioBus.ReadPort(BC.Word); WriteMemory(HL.Word, val); BC.High--; HL.Word--; AF.Low |= 0b00000010;
+                        byte val = _ioBus.ReadPort(BC.Word); WriteMemory(HL.Word, val); BC.High--; HL.Word--; AF.Low |= FlagN;
                         if (BC.High != 0) { AF.Low &= 0b10111111; PC -= 2; return 21; }
-                        AF.Low |= 0b01000000; return 16;
+                        AF.Low |= FlagZ; return 16;
                     }
                 case 0xBB: // OTDR
                     {
-                        byte val = ReadMemory(HL.Word); BC.High--; _ioBus.WritePort(BC.Word, val); HL.Word--; AF.Low |= 0b00000010;
+                        byte val = ReadMemory(HL.Word); BC.High--; _ioBus.WritePort(BC.Word, val); HL.Word--; AF.Low |= FlagN;
                         if (BC.High != 0) { AF.Low &= 0b10111111; PC -= 2; return 21; }
-                        AF.Low |= 0b01000000; return 16;
+                        AF.Low |= FlagZ; return 16;
                     }
                 case 0xB9: // CPDR
                     {
                         byte val = ReadMemory(HL.Word);
                         byte r = (byte)(AF.High - val); HL.Word--; BC.Word--;
                         byte f = (byte)(AF.Low & FlagC); f |= FlagN; if (BC.Word != 0) f |= FlagPV; if (((AF.High ^ val ^ r) & FlagH) != 0) f |= FlagH; if (r == 0) f |= FlagZ; if ((r & 0x80) != 0) f |= FlagS;
-                        byte n = (byte)(AF.High - val - ((f & 0x10) != 0 ? 1 : 0)); f |= (byte)(n & 0x08); if ((n & 0x02) != 0) f |= FlagY;
+                        byte n = (byte)(AF.High - val - ((f & FlagH) != 0 ? 1 : 0)); f |= (byte)(n & 0x08); if ((n & 0x02) != 0) f |= FlagY;
                         AF.Low = f; if (BC.Word != 0 && r != 0) { PC -= 2; return 21; }
                         return 16;
                     }
@@ -1202,8 +1202,8 @@ namespace Core.Cpu
                         byte val = ReadMemory(HL.Word);
                         WriteMemory(DE.Word, val); HL.Word--; DE.Word--; BC.Word--;
                         AF.Low &= 0b11000001;
-                        if (BC.Word != 0) { AF.Low |= 0x04; PC -= 2; byte n = (byte)(AF.High + val); AF.Low |= (byte)(n & 0x08); if ((n & 0x02) != 0) AF.Low |= 0x20; return 21; }
-                        byte n2 = (byte)(AF.High + val); AF.Low |= (byte)(n2 & 0x08); if ((n2 & 0x02) != 0) AF.Low |= 0x20; return 16;
+                        if (BC.Word != 0) { AF.Low |= FlagPV; PC -= 2; byte n = (byte)(AF.High + val); AF.Low |= (byte)(n & 0x08); if ((n & 0x02) != 0) AF.Low |= FlagY; return 21; }
+                        byte n2 = (byte)(AF.High + val); AF.Low |= (byte)(n2 & 0x08); if ((n2 & 0x02) != 0) AF.Low |= FlagY; return 16;
                     }
                 default:
                     // PC - 1 is the address of the ED sub-opcode byte just fetched.
@@ -1236,7 +1236,7 @@ namespace Core.Cpu
                 case 1:
                     // BIT keeps carry, sets H and clears N; Z and P/V are both set when the bit is
                     // 0, and S is set only when bit 7 is tested and found set.
-                    AF.Low &= 0b00000001; AF.Low |= FlagH;
+                    AF.Low &= FlagC; AF.Low |= FlagH;
                     if ((val & mask) == 0) AF.Low |= FlagZ | FlagPV;
                     else if (bitNum == 7) AF.Low |= FlagS;
                     // For BIT on (HL), X and Y are taken from H rather than from the memory byte.
@@ -1368,7 +1368,7 @@ namespace Core.Cpu
                             if (reg != 6) { switch (reg) { case 0: BC.High = val; break; case 1: BC.Low = val; break; case 2: DE.High = val; break; case 3: DE.Low = val; break; case 4: HL.High = val; break; case 5: HL.Low = val; break; case 7: AF.High = val; break; } }
                             return 23;
                         case 1:
-                            AF.Low &= 0b00000001; AF.Low |= FlagH;
+                            AF.Low &= FlagC; AF.Low |= FlagH;
                             // BIT on an indexed address sets only C, H, Z, P/V and S; nothing is
                             // written back.
                             if ((val & mask) == 0) AF.Low |= FlagZ | FlagPV;
@@ -1521,7 +1521,7 @@ namespace Core.Cpu
                             if (reg != 6) { switch (reg) { case 0: BC.High = val; break; case 1: BC.Low = val; break; case 2: DE.High = val; break; case 3: DE.Low = val; break; case 4: HL.High = val; break; case 5: HL.Low = val; break; case 7: AF.High = val; break; } }
                             return 23;
                         case 1:
-                            AF.Low &= 0b00000001; AF.Low |= FlagH;
+                            AF.Low &= FlagC; AF.Low |= FlagH;
                             if ((val & mask) == 0) AF.Low |= FlagZ | FlagPV;
                             else if (bit == 7) AF.Low |= FlagS;
                             return 20;
