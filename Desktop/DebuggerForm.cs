@@ -209,7 +209,6 @@ namespace Desktop
                 txtMemoryView.Text = "Invalid Hex Address!";
                 return;
             }
-            // Optimized: Using StringBuilder to prevent GUI lag
             var sb = new StringBuilder();
             for (int i = 0; i < linesToDisplay; i++)
             {
@@ -293,7 +292,6 @@ namespace Desktop
                 // single-byte instruction.
                 int instructionLength = 1;
 
-                // --- Fast Opcode Lookup ---
                 byte cbSubOpcode = 0;
                 int x = 0, y = 0, z = 0;
                 // Register order for the 3-bit register field: index 6 is the memory operand (HL),

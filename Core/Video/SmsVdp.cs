@@ -105,8 +105,7 @@ public class SmsVdp
                 case 2:
                     // Code 2 is a register write: the low nibble of the second byte picks the
                     // register and the first byte is the value, e.g. 0x81,0x8A writes 0x81 to
-                    // register 10... here value 0x8A gives index 10 and the data is the first
-                    // byte.
+                    // register 10.
                     var regIndex = value & 0x0F;
                     var regData = (byte)(_controlWord & 0xFF);
                     if (regIndex < 16) Registers[regIndex] = regData;
