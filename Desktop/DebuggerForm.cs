@@ -503,6 +503,7 @@ namespace Desktop
                     case 0x73: asm = "LD (HL), E"; break;
                     case 0x74: asm = "LD (HL), H"; break;
                     case 0x75: asm = "LD (HL), L"; break;
+                    case 0x76: asm = "HALT"; break;
                     case 0x77: asm = "LD (HL), A"; break;
                     case 0x78: asm = "LD A, B"; break;
                     case 0x79: asm = "LD A, C"; break;

@@ -235,8 +235,8 @@ public class DesktopTests
     [Fact]
     public void DebuggerStepExecutesOneInstructionAndDecodesIndexedBitOperations()
     {
-        // LD IY,C000; BIT 0,(IY+5); NOP
-        using var form = OpenWindow(WriteRom(0xFD, 0x21, 0x00, 0xC0, 0xFD, 0xCB, 0x05, 0x46, 0x00));
+        // LD IY,C000; BIT 0,(IY+5); NOP; HALT
+        using var form = OpenWindow(WriteRom(0xFD, 0x21, 0x00, 0xC0, 0xFD, 0xCB, 0x05, 0x46, 0x00, 0x76));
         form.StopEmulator();
         using var debugger = OpenDebugger(form);
 
@@ -245,5 +245,6 @@ public class DesktopTests
         Assert.Equal(0x0004, form._machine.Cpu.PC);
         Assert.Equal("0004: BIT 0, (IY+5)", debugger.lstDisassembly.Items[0]);
         Assert.Equal("0008: NOP", debugger.lstDisassembly.Items[1]);
+        Assert.Equal("0009: HALT", debugger.lstDisassembly.Items[2]);
     }
 }
